@@ -1,0 +1,3 @@
+namespace BrariTor;
+
+public sealed record ProfileSaveResult(bool Success, string Message);
