@@ -17,3 +17,7 @@ public static class LicenseRules
     public static ComputerRegistrationStatus PreviousComputerStatusAfterTransfer
         => ComputerRegistrationStatus.Suspended;
 }
+
+public enum ComputerRegistrationStatus { Active, Suspended }
+
+public enum SiteUserRole { Owner, Operator }

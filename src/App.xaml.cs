@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace BrariTor;
+
+public partial class App : Application
+{
+}
