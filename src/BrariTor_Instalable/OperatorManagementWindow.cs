@@ -115,7 +115,7 @@ public partial class OperatorManagementWindow : Window
         var selected = Selected;
         if (selected is null) { Error("Select an active operator first."); return; }
         if (selected.Status != "active") { Error("Only an active operator can become the Owner."); return; }
-        if (MessageBox.Show($"Transfer the Owner role to {selected.FullName}?\n\nYour current session will end and you must sign in again.", "Confirm Owner transfer", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
+        if (new TransferOwnershipWindow(selected.FullName) { Owner = this }.ShowDialog() != true) return;
         TransferButton.IsEnabled = false;
         try
         {
