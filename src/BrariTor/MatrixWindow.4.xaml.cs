@@ -152,7 +152,7 @@ public partial class MatrixWindow : Window
         }
 
         var target = typeof(MatrixRow).GetProperty(property)!;
-        var converted = ResourceClipboard.ConvertCell(value, target, property, 1);
+        var converted = ResourceClipboard.ConvertCell(value, target, property, 1, TableTypes.ResourceTypes);
         if (converted is decimal decimalValue && decimalValue < 0m)
         {
             throw new InvalidDataException(property + " must be zero or positive.");

@@ -20,10 +20,10 @@ public partial class MatrixWindow : Window
     private readonly ICollectionView baseView;
     private readonly ICollectionView matrixView;
     private readonly ICollectionView resourceView;
-    private readonly List<MatrixUndoSnapshot> undoHistory;
+    private readonly List<MatrixUndoSnapshot> undoHistory = [];
     private readonly Func<IReadOnlyCollection<BaseRow>, IReadOnlyCollection<MatrixRow>, IReadOnlyCollection<ResourceRow>, CalculationFactors, ProjectPartyData, Task<BribevikProject>> save;
     private readonly bool readOnly;
-    private readonly List<string> copiedResourceIds;
+    private readonly List<string> copiedResourceIds = [];
     private MatrixUndoSnapshot? cellUndoSnapshot;
     private object? cellUndoRow;
     private PropertyInfo? cellUndoField;
@@ -54,7 +54,6 @@ public partial class MatrixWindow : Window
     private string? focusedResourceId;
     private string? focusedMatrixAssignmentId;
     private string? lastFocusedGrid;
-    private sealed record ViewState(string Tab, int BaseScroll, int MatrixScroll, int ResourceScroll, string? Filter, string? Active, string? Focus);
     private ViewState? pendingViewRestore;
     private bool suppressMatrixSelectionSync;
     private string? projectFilePath;

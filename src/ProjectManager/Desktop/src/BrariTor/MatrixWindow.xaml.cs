@@ -213,7 +213,7 @@ public partial class MatrixWindow : Window
     {
         if (ProjectSession.DenyCopy(message => StatusText.Text = message)) return;
         if (rows.Count == 0) return;
-        matrixClipboard.Clear();
+        matrixClipboard?.Clear();
         hasMatrixCellClipboard = false;
         matrixCellClipboardColumn = null;
         matrixCellClipboardBaseRowId = null;
@@ -238,7 +238,7 @@ public partial class MatrixWindow : Window
         var selectedSet = SelectedTableRows<ResourceRow>(ResourcesGrid).ToHashSet();
         ResourceRow[] rows = resourceView.OfType<ResourceRow>().Where(selectedSet.Contains).ToArray();
         if (rows.Length == 0) return;
-        matrixClipboard.Clear();
+        matrixClipboard?.Clear();
         hasMatrixCellClipboard = false;
         matrixCellClipboardColumn = null;
         matrixCellClipboardBaseRowId = null;
