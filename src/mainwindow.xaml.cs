@@ -26,6 +26,7 @@ public partial class MainWindow : Window
                 if (currentProjectPath != authenticatedPath || this.authenticatedEmail != authenticatedEmail) return;
                 currentProject = project; SetProjectSession(project); UpdateActiveProjectDisplay();
                 var readOnly = !ProjectFile.IsEditableVersion(project.FormatVersion) || string.Equals(project.Status, "closed", StringComparison.OrdinalIgnoreCase);
+                var query = ViewOptions.Narrow(project, SelectedPartView, ChapterFilterBox.SelectedItems.Cast<string>().ToArray());
                 var readOnlyReason = string.Equals(project.Status, "closed", StringComparison.OrdinalIgnoreCase) ? "READ-ONLY: this project is CLOSED, so nothing can be added, edited or saved. To work on it, go back to Project and press \"Reopen project\" (Owner)." : !ProjectFile.IsEditableVersion(project.FormatVersion) ? "READ-ONLY: this file was made with an older BRIBEVIK format and can only be viewed." : null;
                 Window edit;
                 if (table is "Base" or "Resources")
@@ -37,21 +38,21 @@ public partial class MainWindow : Window
                     }, retainedUpaViewState, authenticatedPath) { InitialView = target, ReadOnlyReason = readOnlyReason };
                 }
                 else if (table == "Inventory")
-                    edit = new InventoryWindow(project, readOnly, async (baseRows, matrixRows, resources, factors) =>
+                    edit = new InventoryWindow(query, readOnly, async (baseRows, matrixRows, resources, factors) =>
                     {
                         project = await ProjectFile.SaveMatrixAsync(authenticatedPath, project, baseRows, matrixRows, resources, factors, site, authenticatedEmail, isOwner, machineId, null);
                         currentProject = project; return project;
                     });
                 else if (table == "TitleReport")
-                    edit = new TitleReportWindow(project);
+                    edit = new TitleReportWindow(query);
                 else if (table == "SummaryReport")
-                    edit = new SummaryReportWindow(project);
+                    edit = new SummaryReportWindow(query);
                 else if (table == "ParetoReport")
-                    edit = new ParetoReportWindow(project);
+                    edit = new ParetoReportWindow(query);
                 else if (table == "UpaReport")
                 {
                     if (project.MatrixRows?.Any(row => MatrixCalculator.IsNonHourlyRent(row.ResourceType, row.Unit)) == true) throw new InvalidOperationException("Rent requires Unit = HR. Convert the supplier rate to a cost per hour in Resources.");
-                    edit = new UpaReportWindow(project, readOnly ? null : async logo =>
+                    edit = new UpaReportWindow(query, readOnly ? null : async logo =>
                     {
                         project = await ProjectFile.SaveReportLogoAsync(authenticatedPath, project, logo, site, authenticatedEmail, isOwner, machineId);
                         currentProject = project;
@@ -73,6 +74,48 @@ public partial class MainWindow : Window
             var unlocked = currentProjectPath is not null && this.authenticatedEmail is not null;
             BaseButton.IsEnabled = ResourcesButton.IsEnabled = MatrixButton.IsEnabled = InventoryButton.IsEnabled = TitleReportButton.IsEnabled = SummaryReportButton.IsEnabled = ParetoReportButton.IsEnabled = UpaReportButton.IsEnabled = unlocked;
         }
+    }
+
+    // The view options choose which Parts the queries show; the queries do not change the project.
+    private PartView SelectedPartView =>
+        ZeroPricedView.IsChecked == true ? PartView.ZeroPriced
+        : ZeroPriceSuppliesView.IsChecked == true ? PartView.ZeroPriceSupplies
+        : PositivePriceView.IsChecked == true ? PartView.PositivePrice
+        : PartView.AllParts;
+
+    private async void SaveTransferRule_Click(object sender, RoutedEventArgs e) => await RunTransferRuleAsync(true);
+
+    private async void ApplyTransferRule_Click(object sender, RoutedEventArgs e) => await RunTransferRuleAsync(false);
+
+    // Saves the panel's rule in the project, or applies it, as the UPA editor saves the Matrix.
+    private async Task RunTransferRuleAsync(bool save)
+    {
+        if (currentProjectPath is null || authenticatedEmail is null) { ProjectMessage.Text = "Open a project before using the transfer rule."; return; }
+        var path = currentProjectPath; var email = authenticatedEmail; var isOwner = authenticatedRole == "owner"; var site = SiteBox.Text.Trim();
+        try
+        {
+            var rule = TransferRules.Read(
+                KilometerTransferRule.IsChecked == true ? TransferKind.Kilometer
+                : CostPercentTransferRule.IsChecked == true ? TransferKind.CostPercent
+                : UnitTransferRule.IsChecked == true ? TransferKind.Unit : TransferKind.FollowProject,
+                CodeTransferScope.IsChecked == true ? TransferScope.Code
+                : ChapterTransferScope.IsChecked == true ? TransferScope.Chapter : TransferScope.Global,
+                TransferSubtotalCodeBox.Text, TransferKilometerBox.Text, TransferCostPercentBox.Text, TransferUnitPriceBox.Text, TransferQuantityBox.Text);
+            var project = await ProjectFile.OpenAsync(path, site, email, isOwner, machineId);
+            var resources = (project.Resources ?? []).Select(ProjectFile.ReadResource).ToArray();
+            var factors = project.CalculationFactors ?? new CalculationFactors();
+            if (save)
+                project = await ProjectFile.SaveMatrixAsync(path, project, project.BaseRows ?? [], project.MatrixRows ?? [], resources, factors, site, email, isOwner, machineId, TransferRules.Save(project, rule));
+            else
+            {
+                var (baseRows, matrixRows) = TransferRules.Apply(project, rule);
+                project = await ProjectFile.SaveMatrixAsync(path, project, baseRows, matrixRows, resources, factors, site, email, isOwner, machineId);
+            }
+            if (currentProjectPath != path) return;
+            currentProject = project; SetProjectSession(project); UpdateActiveProjectDisplay();
+            ProjectMessage.Text = save ? "Transfer rule saved in the project." : "Transfer applied to the Parts in scope. The project was recalculated and saved.";
+        }
+        catch (Exception ex) { ProjectMessage.Text = $"Transfer rule not applied. {ex.Message}"; }
     }
 
     private async void ProjectAccess_Click(object sender, RoutedEventArgs e)

@@ -22,6 +22,12 @@ namespace BrariTor;
 public partial class MainWindow : Window
 {
     private const string ApiBase = "https://licensing.example/desktop/api/";
+    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(15) };
+    private static readonly string DataDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BrariTor");
+    private static readonly string ActaFile = Path.Combine(DataDirectory, "acta.dat");
+    private static readonly string SessionFile = Path.Combine(DataDirectory, "session.dat");
+    private static readonly string LicenseCacheFile = Path.Combine(DataDirectory, "license-cache.dat");
+    private static readonly string LastProjectSaveDirectoryFile = Path.Combine(DataDirectory, "last-project-folder.txt");
     private readonly string machineId;
     private string authenticatedEmail;
     private string authenticatedRole;

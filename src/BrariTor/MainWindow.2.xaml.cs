@@ -273,7 +273,7 @@ public partial class MainWindow : Window
         try
         {
             ProjectFile.SaveCopy(currentProjectPath, dialog.FileName,
-                SiteBox.Text.Trim(), authenticatedEmail, authenticatedRole == "owner", machineId);
+                SiteBox.Text.Trim(), authenticatedEmail, authenticatedRole == "owner", machineId, true);
             RememberProjectSaveDirectory(dialog.FileName);
             return true;
         }

@@ -132,7 +132,7 @@ public partial class MainWindow : Window
                 : "Only users authorized for this project are listed.");
     }
 
-    private async void ShowOperatorLogin()
+    private async void ShowOperatorLogin(object sender, RoutedEventArgs e)
     {
         OperatorLoginPanel.Visibility = Visibility.Visible;
         OwnerLoginPanel.Visibility = Visibility.Collapsed;

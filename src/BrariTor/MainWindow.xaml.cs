@@ -178,76 +178,6 @@ public partial class MainWindow : Window
         ManageOperatorsButton.IsEnabled = true;
     }
 
-    private async Task<bool> LoadOperatorsAsync(string token)
-    {
-        try
-        {
-            var payload = await JsonSerializer.DeserializeAsync<OperatorList>(
-                await Http.GetStreamAsync($"{OperatorsUrl}?session_token={Uri.EscapeDataString(token)}"),
-                JsonOptions);
-            operatorRoot = payload?.Operators.ValueKind == JsonValueKind.Array
-                ? payload.Operators
-                : JsonSerializer.SerializeToElement(Array.Empty<object>());
-            OperatorList.ItemsSource = operatorRoot.EnumerateArray().Select(FormatOperator).ToArray();
-            OwnerMessage.Text = "Operator names indicate which estimator published each project. Changing the owner email requires a fresh owner setup using the recovery ACTA.";
-            return true;
-        }
-        catch
-        {
-            return false;
-        }
-    }
-
-    private async Task LoadUnifiedUsersAsync(bool tryServer)
-    {
-        try
-        {
-            if (await LocalCredentialStore.ExistsAsync())
-            {
-                var password = await PromptPasswordAsync(
-                    "BRIBEVIK",
-                    "Enter the master password once to initialize the password manager. After that, future selections use Windows Hello instead of asking for the password again.");
-                if (password == null)
-                {
-                    return;
-                }
-
-                var local = await LocalCredentialStore.LoadAllAsync(password);
-                unifiedUsers = local.Select(account => new LoginUser(
-                    account.UserId,
-                    account.Email,
-                    account.FullName,
-                    account.Phone,
-                    account.Role)).ToArray();
-                UnifiedUserBox.ItemsSource = unifiedUsers;
-                if (!string.IsNullOrEmpty(identityToSelect))
-                {
-                    UnifiedUserBox.SelectedItem = unifiedUsers.FirstOrDefault(user => user.Email == identityToSelect);
-                    UnifiedPasswordBox.Password = password;
-                    identityToSelect = null;
-                }
-                else if (UnifiedUserBox.SelectedItem == null && unifiedUsers.Length > 0)
-                {
-                    UnifiedUserBox.SelectedIndex = 0;
-                }
-                return;
-            }
-
-            if (tryServer)
-            {
-                await LoadUnifiedUsersAsync(false);
-            }
-        }
-        catch (Exception exception)
-        {
-            ErrorLogger.Write("load users", exception);
-            if (!tryServer)
-            {
-                SetError(UnifiedLoginMessage, "The stored users could not be read from this computer.");
-            }
-        }
-    }
-
     private async void ShowUnifiedLogin_Click(object sender, RoutedEventArgs e)
     {
         await LoadUnifiedUsersAsync(tryServer: true);
@@ -258,114 +188,6 @@ public partial class MainWindow : Window
     private void UnifiedUserBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         UnifiedEmailBox.Text = (UnifiedUserBox.SelectedItem as LoginUser)?.Email ?? "";
-    }
-
-    private async void UnifiedLogin_Click(object sender, RoutedEventArgs e)
-    {
-        // Existing estimators already know their account or immutable ID.
-        UnifiedSignInButton.IsEnabled = false;
-        try
-        {
-            LoginUser? user;
-
-            if (UnifiedUserBox.SelectedItem is null)
-            {
-                var identity = UnifiedEmailBox.Text.Trim().ToLowerInvariant();
-                if (identity.Length == 0)
-                {
-                    SetError(UnifiedLoginMessage, "Select your user name or enter your email.");
-                    return;
-                }
-
-                user = unifiedUsers.FirstOrDefault(candidate =>
-                    candidate.Email == identity ||
-                    identity == $"estimator_{candidate.Id}" ||
-                    identity == $"estimator{candidate.Id}" ||
-                    identity == candidate.Id.ToString());
-                if (user is null)
-                {
-                    user = unifiedUsers.FirstOrDefault(candidate =>
-                        candidate.Phone == identity ||
-                        (!string.IsNullOrWhiteSpace(candidate.FullName) &&
-                         string.Equals(candidate.FullName.Trim(), identity, StringComparison.CurrentCultureIgnoreCase)));
-                    if (user is not null)
-                    {
-                        UnifiedUserBox.SelectedItem = user;
-                    }
-                    else
-                    {
-                        SetError(UnifiedLoginMessage, "That user name, ID, or email is not registered on this computer.");
-                        return;
-                    }
-                }
-                else
-                {
-                    UnifiedUserBox.SelectedItem = user;
-                }
-            }
-            else
-            {
-                user = (LoginUser)UnifiedUserBox.SelectedItem;
-            }
-
-            if (UnifiedUserBox.SelectedItem is LoginUser selectedUser &&
-                await LocalCredentialStore.TryAuthenticateLocalAsync(selectedUser.Email))
-            {
-                UnifiedPasswordBox.Password = "";
-                await ApplyAuthenticatedUserAsync(selectedUser);
-                return;
-            }
-
-            if (await LocalCredentialStore.ExistsAsync())
-            {
-                var local = await LocalCredentialStore.LoadAllAsync(UnifiedPasswordBox.Password);
-                var local_user = local.FirstOrDefault(account => account.Email == user.Email)
-                    ?? throw new KeyNotFoundException("The password does not open the selected user on this computer.");
-                await ApplyAuthenticatedUserAsync(new LoginUser(
-                    local_user.UserId,
-                    local_user.Email,
-                    local_user.FullName,
-                    local_user.Phone,
-                    local_user.Role));
-                return;
-            }
-
-            var token = await ReadSessionTokenAsync();
-            var actaIdentity = await ReadActaIdentityAsync();
-            var content = JsonContent.Create(new
-            {
-                acta_id = actaIdentity.ActaId,
-                signature = actaIdentity.ActaSignature,
-                machine_id = machineId,
-                email = user.Email,
-                password = UnifiedPasswordBox.Password,
-                session_token = token
-            });
-            var response = await Http.PostAsync(LoginUrl, content);
-            var json = await response.Content.ReadAsStringAsync();
-            if (!response.IsSuccessStatusCode)
-            {
-                SetError(UnifiedLoginMessage, "Email or password not recognized. Check the connection and try again.");
-                return;
-            }
-
-            using var document = JsonDocument.Parse(json);
-            var role = document.RootElement.GetProperty("session").GetProperty("role").GetString() ?? "estimator";
-            await File.WriteAllBytesAsync(
-                SessionFile,
-                ProtectedData.Protect(Encoding.UTF8.GetBytes(json), null, DataProtectionScope.CurrentUser));
-            await LocalCredentialStore.SaveAsync(user.Email, role, UnifiedPasswordBox.Password);
-            await ApplyAuthenticatedUserAsync(new LoginUser(user.Id, user.Email, user.FullName, user.Phone, role));
-        }
-        catch (Exception exception)
-        {
-            ErrorLogger.Write("login", exception);
-            SetError(UnifiedLoginMessage, "The server could not be reached. Check the Internet connection and try again.");
-        }
-        finally
-        {
-            UnifiedSignInButton.IsEnabled = true;
-        }
     }
 
     private void ReadLicenseStatus(JsonElement root, string status, DateTimeOffset validUntil)
@@ -506,23 +328,41 @@ public partial class MainWindow : Window
 
     private async void RequestRenewal_Click(object sender, RoutedEventArgs e)
     {
-        var existing = lastRenewalRequest ?? new LicenseRequestWindow.Request(12);
-        var window = new LicenseRequestWindow(
-            Http, SiteBox.Text.Trim(), machineId, signedInUserId,
-            HistoricIdentityData(), existing, updateExisting: renewalPending)
+        var window = new LicenseRequestWindow(OwnerEmailBox.Text.Trim(), lastRenewalRequest, renewalPending, requireOwnerPassword: true)
         { Owner = this };
-        window.ShowDialog();
-        if (!window.Success)
+        if (window.ShowDialog() != true || window.Result is not { } request)
         {
+            return;
+        }
+        try
+        {
+            var (actaId, signature) = await ReadActaIdentityAsync();
+            using var response = await Http.PostAsJsonAsync(ApiBase + "renewal-request.php", new
+            {
+                acta_id = actaId, signature, machine_id = machineId, owner_password = window.OwnerPassword,
+                months = request.Months, full_name = request.FullName, company = request.Company,
+                phone = request.Phone, tax_id = request.TaxId, country = request.Country, notes = request.Notes
+            });
+            if (!response.IsSuccessStatusCode)
+            {
+                MessageBox.Show(this, response.StatusCode == HttpStatusCode.Unauthorized
+                    ? "The Owner password is not correct. The renewal request was not sent."
+                    : "BRIBEVIK did not accept the renewal request. Try again later.", "BRIBEVIK license", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+        }
+        catch
+        {
+            MessageBox.Show(this, "The BRIBEVIK server could not be reached. The renewal request was not sent.", "BRIBEVIK license", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
         // Refresh the panel: now it shows the pending request.
         await ValidateLicenseAsync();
-        var started = licenseUntil.AddMonths(window.Months);
+        var started = licenseUntil.AddMonths(request.Months);
         MessageBox.Show(
             this,
             (renewalPending ? "The current request was updated.\n\n" : "The request is already pending for processing.\n\n")
-            + $"Requested months:   {window.Months}\n"
+            + $"Requested months:   {request.Months}\n"
             + $"License period:   {licenseUntil.ToLocalTime():MMMM d} to about {started.ToLocalTime():MMMM d, yyyy}\n\n"
             + $"BRIBEVIK received the renewal request. After it confirms the payment, the license changes to LICENSED with the same validity dates.",
             "Renewal requested",
@@ -531,6 +371,35 @@ public partial class MainWindow : Window
     }
 
     // --- License cache (DPAPI). ---
+
+    private sealed partial record LicenseCache(string State, DateTimeOffset ValidUntil);
+
+    // The status.php check of LoadExistingActaAsync, for a license that changed during the session.
+    private async Task ValidateLicenseAsync()
+    {
+        try
+        {
+            var (actaId, signature) = await ReadActaIdentityAsync();
+            using var response = await Http.PostAsJsonAsync(ApiBase + "status.php",
+                new { acta_id = actaId, signature, machine_id = machineId });
+            if (!response.IsSuccessStatusCode)
+            {
+                return;
+            }
+            using var status = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
+            var licResult = status.RootElement.GetProperty("status").GetString() ?? "UNKNOWN";
+            var validUntil = status.RootElement.TryGetProperty("valid_until", out var validUntilElement) &&
+                             DateTimeOffset.TryParse(validUntilElement.GetString(), out var parsedUntil)
+                ? parsedUntil
+                : licenseUntil;
+            await SaveLicenseCacheAsync(licResult, validUntil);
+            ReadLicenseStatus(status.RootElement, licResult, validUntil);
+        }
+        catch
+        {
+            // Offline: the license card keeps the last known state.
+        }
+    }
 
     private static LicenseCache? ReadLicenseCache()
     {

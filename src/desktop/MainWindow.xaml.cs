@@ -401,6 +401,8 @@ public partial class MainWindow : Window
             ActiveProjectFileText.Text = "";
             ActiveProjectDetailsText.Text = "";
             ActiveProjectFileText.ToolTip = null;
+            ChapterFilterPanel.Visibility = Visibility.Collapsed;
+            ChapterFilterBox.ItemsSource = TransferSubtotalCodeBox.ItemsSource = null;
             return;
         }
 
@@ -420,6 +422,14 @@ public partial class MainWindow : Window
         ActiveProjectFileText.ToolTip = currentProjectPath;
         ActiveProjectDetailsText.Text = $"Project name: {currentProject.ProjectName} · Opened as {role} · {mode}";
         ActiveProjectCard.Visibility = Visibility.Visible;
+
+        // The chapter list and the transfer codes follow the open project; a choice survives a reopen of the same rows.
+        var chapters = ViewOptions.Chapters(currentProject);
+        var codes = (currentProject.BaseRows ?? []).Where(TransferRules.IsPart).Select(row => row.Item?.Trim() ?? "")
+            .Where(item => item.Length > 0).Distinct().Concat(chapters).ToArray();
+        if (!chapters.SequenceEqual(ChapterFilterBox.ItemsSource as string[] ?? [])) ChapterFilterBox.ItemsSource = chapters;
+        if (!codes.SequenceEqual(TransferSubtotalCodeBox.ItemsSource as string[] ?? [])) TransferSubtotalCodeBox.ItemsSource = codes;
+        ChapterFilterPanel.Visibility = chapters.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
     }
 
     private async Task TryOpenPendingProjectAsync()
