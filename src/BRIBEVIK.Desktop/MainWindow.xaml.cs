@@ -224,18 +224,10 @@ public partial class MainWindow : Window
 
             var online = await response.Content.ReadAsStringAsync();
             using var status = JsonDocument.Parse(online);
-            var licResult = status.RootElement.GetProperty("status").GetString() ?? "UNKNOWN";
+            var (licResult, validUntil) = await ApplyLicenseStatusAsync(status.RootElement, localEnd);
             var ownerConfigured = status.RootElement.TryGetProperty("owner_configured", out var owned) &&
                                   owned.GetBoolean();
             StatusText.Text = licResult == "ACTIVE" ? "LICENSED" : licResult;
-
-            var validUntil = status.RootElement.TryGetProperty("valid_until", out var validUntilElement) &&
-                             DateTimeOffset.TryParse(validUntilElement.GetString(), out var parsedUntil)
-                ? parsedUntil
-                : localEnd;
-            await SaveLicenseCacheAsync(licResult, validUntil);
-
-            ReadLicenseStatus(status.RootElement, licResult, validUntil);
 
             if (licResult is "EXPIRED" or "SUSPENDED" or "PENDING")
             {

@@ -387,18 +387,25 @@ public partial class MainWindow : Window
                 return;
             }
             using var status = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
-            var licResult = status.RootElement.GetProperty("status").GetString() ?? "UNKNOWN";
-            var validUntil = status.RootElement.TryGetProperty("valid_until", out var validUntilElement) &&
-                             DateTimeOffset.TryParse(validUntilElement.GetString(), out var parsedUntil)
-                ? parsedUntil
-                : licenseUntil;
-            await SaveLicenseCacheAsync(licResult, validUntil);
-            ReadLicenseStatus(status.RootElement, licResult, validUntil);
+            await ApplyLicenseStatusAsync(status.RootElement, licenseUntil);
         }
         catch
         {
             // Offline: the license card keeps the last known state.
         }
+    }
+
+    // Keeps a status.php answer: the license cache for offline work, then the license card.
+    private async Task<(string Status, DateTimeOffset ValidUntil)> ApplyLicenseStatusAsync(JsonElement root, DateTimeOffset fallbackEnd)
+    {
+        var licResult = root.GetProperty("status").GetString() ?? "UNKNOWN";
+        var validUntil = root.TryGetProperty("valid_until", out var validUntilElement) &&
+                         DateTimeOffset.TryParse(validUntilElement.GetString(), out var parsedUntil)
+            ? parsedUntil
+            : fallbackEnd;
+        await SaveLicenseCacheAsync(licResult, validUntil);
+        ReadLicenseStatus(root, licResult, validUntil);
+        return (licResult, validUntil);
     }
 
     private static LicenseCache? ReadLicenseCache()
