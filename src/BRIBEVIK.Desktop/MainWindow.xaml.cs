@@ -80,7 +80,8 @@ public partial class MainWindow : Window
     {
         if (e.Key != System.Windows.Input.Key.Enter) return;
         e.Handled = true;
-        UnifiedLogin_Click(sender, new RoutedEventArgs());
+        if (UnifiedSignInButton.IsEnabled)
+            UnifiedLogin_Click(sender, new RoutedEventArgs());
     }
 
     private void OwnerLoginPasswordBox_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)

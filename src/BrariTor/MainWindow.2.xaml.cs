@@ -517,8 +517,7 @@ public partial class MainWindow : Window
             await LocalCredentialStore.SaveAsync(
                 OwnerEmailBox.Text.Trim(), "owner", password);
             OwnerLoginPasswordBox.Clear();
-            authenticatedEmail = OwnerEmailBox.Text.Trim().ToLowerInvariant();
-            authenticatedRole = "owner";
+            await ApplyAuthenticatedUserAsync(ReadLoginUser(json, OwnerEmailBox.Text.Trim(), "owner"));
             await RestoreOwnerSessionAsync();
         }
         catch
@@ -528,15 +527,11 @@ public partial class MainWindow : Window
                 OwnerEmailBox.Text.Trim(), password);
             if (localOwner?.Role == "owner")
             {
-                authenticatedEmail = localOwner.Email;
-                authenticatedRole = localOwner.Role;
                 OwnerLoginPasswordBox.Clear();
                 OwnerLoginPanel.Visibility = Visibility.Collapsed;
-                NewProjectButton.IsEnabled = true;
-                OpenProjectButton.IsEnabled = true;
+                await ApplyAuthenticatedUserAsync(new LoginUser(0, localOwner.Email, "Owner", "", localOwner.Role));
                 MessageText.Text =
                     "Owner signed in offline. Server administration is unavailable until Internet returns.";
-                await TryOpenPendingProjectAsync();
             }
             else
             {
@@ -587,14 +582,12 @@ public partial class MainWindow : Window
                 return;
             }
             OperatorLoginPasswordBox.Clear();
+            await File.WriteAllBytesAsync(SessionFile, ProtectedData.Protect(Encoding.UTF8.GetBytes(payload),
+                null, DataProtectionScope.CurrentUser));
             await LocalCredentialStore.SaveAsync(email, "operator", password);
             OperatorLoginPanel.Visibility = Visibility.Collapsed;
-            authenticatedEmail = email.ToLowerInvariant();
-            authenticatedRole = "operator";
+            await ApplyAuthenticatedUserAsync(ReadLoginUser(payload, email, "operator"));
             MessageText.Text = "Operator " + email + " signed in successfully. Local projects are available on this active PC.";
-            NewProjectButton.IsEnabled = true;
-            OpenProjectButton.IsEnabled = true;
-            await TryOpenPendingProjectAsync();
         }
         catch
         {
@@ -603,14 +596,10 @@ public partial class MainWindow : Window
             var localOperator = await LocalCredentialStore.VerifyAsync(email, password);
             if (localOperator?.Role == "operator")
             {
-                authenticatedEmail = localOperator.Email;
-                authenticatedRole = localOperator.Role;
                 OperatorLoginPasswordBox.Clear();
                 OperatorLoginPanel.Visibility = Visibility.Collapsed;
-                NewProjectButton.IsEnabled = true;
-                OpenProjectButton.IsEnabled = true;
+                await ApplyAuthenticatedUserAsync(new LoginUser(0, localOperator.Email, localOperator.Email, "", localOperator.Role));
                 MessageText.Text = "Operator " + email + " signed in offline. Authorized local projects are available.";
-                await TryOpenPendingProjectAsync();
             }
             else
             {
@@ -618,6 +607,21 @@ public partial class MainWindow : Window
                     "The server could not be reached and the offline password was not validated.");
             }
         }
+    }
+
+    // The signed-in user from a login answer, read as UnifiedLogin_Click reads it.
+    private static LoginUser ReadLoginUser(string json, string email, string role)
+    {
+        using var document = JsonDocument.Parse(json);
+        var root = document.RootElement;
+        return new LoginUser(
+            root.GetProperty("user_id").GetInt32(),
+            root.GetProperty("email").GetString() ?? email,
+            root.TryGetProperty("full_name", out var fullName) && fullName.ValueKind != JsonValueKind.Null
+                ? fullName.GetString() ?? "" : "",
+            root.TryGetProperty("phone", out var phone) && phone.ValueKind != JsonValueKind.Null
+                ? phone.GetString() ?? "" : "",
+            root.GetProperty("role").GetString() ?? role);
     }
 
     private void ForgotOwnerPassword_Click(object sender, RoutedEventArgs e)

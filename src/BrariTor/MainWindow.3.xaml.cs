@@ -34,7 +34,15 @@ public partial class MainWindow : Window
     {
         using var request = new HttpRequestMessage(HttpMethod.Get, "https://portal.example/desktop/api/operators.php");
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        using var response = await Http.SendAsync(request);
+        HttpResponseMessage response;
+        try
+        {
+            response = await Http.SendAsync(request);
+        }
+        catch
+        {
+            return false;
+        }
         if (!response.IsSuccessStatusCode)
             return false;
 

@@ -89,7 +89,7 @@ public partial class MainWindow
             }
 
             await ApplyAuthenticatedUserAsync(selected with { Role = offlineMatch.Role });
-            MessageText.Text = $"{selected} signed in offline. Server changes are unavailable.";
+            MessageText.Text = $"{selected.Display} signed in offline. Server changes are unavailable.";
         }
     }
 }

@@ -322,7 +322,7 @@ public partial class MainWindow : Window
                     var authorizedEmails = await ProjectFile.ReadAuthorizedUsersAsync(path, machineId);
                     var users = UnifiedUserBox.Items.OfType<LoginUser>()
                         .Where(user => user.Role == "owner" || authorizedEmails.Contains(user.Email, StringComparer.OrdinalIgnoreCase))
-                        .Select(user => user.ToString()).Distinct().ToArray();
+                        .Select(user => user.Display).Distinct().ToArray();
                     if (users.Length > 0) detail += "\n\nAuthorized users:\n• " + string.Join("\n• ", users);
                 }
                 catch { }
