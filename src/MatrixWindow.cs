@@ -134,6 +134,7 @@ public partial class MatrixWindow
 
         void UpdateGrid(object? sender, RoutedEventArgs routed)
         {
+            if (!CommitUpaEdits()) return;
             // A value item toggles its own value.
             if (sender is MenuItem item && item.Tag is string value)
                 if (selected.Contains(value)) selected.Remove(value); else selected.Add(value);
@@ -154,6 +155,7 @@ public partial class MatrixWindow
 
     private void ClearBaseFilters_Click(object sender, RoutedEventArgs e)
     {
+        if (!CommitUpaEdits()) return;
         baseFilters.Clear();
         BaseSearchBox.Clear();
         baseView.Refresh();
@@ -164,6 +166,7 @@ public partial class MatrixWindow
 
     private void ClearMatrixFilters_Click(object sender, RoutedEventArgs e)
     {
+        if (!CommitUpaEdits()) return;
         matrixFilters.Clear();
         MatrixSearchBox.Clear();
         matrixView.Refresh();
@@ -174,6 +177,7 @@ public partial class MatrixWindow
 
     private void ClearResourceFilters_Click(object sender, RoutedEventArgs e)
     {
+        if (!CommitUpaEdits()) return;
         resourceFilters.Clear();
         ResourceSearchBox.Clear();
         resourceView.Refresh();
@@ -182,7 +186,7 @@ public partial class MatrixWindow
 
     private void ClearActiveResource_Click(object sender, RoutedEventArgs e)
     {
-        if (!navigationByResource) return;
+        if (!navigationByResource || !CommitUpaEdits()) return;
         activeResourceKey = null;
         SetFocusedMatrixAssignment(null);
         activeBase = null;

@@ -249,21 +249,21 @@ namespace BrariTor
 
         private void BaseSearch_Changed(object sender, TextChangedEventArgs e)
         {
-            if (clearingAllFilters) return;
+            if (clearingAllFilters || !CommitUpaEdits()) return;
             baseView?.Refresh();
             matrixView?.Refresh();
             UpdateMatrixSummary();
         }
         private void MatrixSearch_Changed(object sender, TextChangedEventArgs e)
         {
-            if (clearingAllFilters) return;
+            if (clearingAllFilters || !CommitUpaEdits()) return;
             matrixView?.Refresh();
             if (navigationByResource) baseView?.Refresh();
             UpdateMatrixSummary();
         }
         private void ResourceSearch_Changed(object sender, TextChangedEventArgs e)
         {
-            if (!clearingAllFilters) resourceView?.Refresh();
+            if (!clearingAllFilters && CommitUpaEdits()) resourceView?.Refresh();
         }
 
         private void BaseGrid_ContextMenuOpening(object sender, ContextMenuEventArgs e)
@@ -326,9 +326,10 @@ namespace BrariTor
                             ParetoCalculator.ApplyToBaseRows(baseRows);
                         }
                     }
-                    baseView.Refresh(); matrixView.Refresh(); BaseGrid.Items.Refresh(); MatrixGrid.Items.Refresh();
                     changed = true;
-                    if (BaseGrid.SelectedItem is BaseRow selected) RefreshActiveBase(selected);
+                    if (!CommitUpaEdits()) return;
+                    baseView.Refresh(); matrixView.Refresh(); BaseGrid.Items.Refresh(); MatrixGrid.Items.Refresh();
+                    RefreshActiveBase((BaseGrid.CurrentCell.Item as BaseRow) ?? activeBase);
                     StatusText.Text = "Base updated in Matrix. Save Matrix to keep the changes.";
                 }
                 catch (Exception ex) { StatusText.Text = "Base value could not be applied. " + ex.Message; }
@@ -344,7 +345,7 @@ namespace BrariTor
         }
         private void AddBaseRow(string type)
         {
-            if (readOnly) return;
+            if (readOnly || !CommitUpaEdits()) return;
             PushUndoSnapshot();
             var next = baseRows.Select(row => int.TryParse(row.Order, NumberStyles.Integer, CultureInfo.InvariantCulture, out var n) ? n : 0).DefaultIfEmpty(0).Max() + 1;
             var row = new BaseRow
@@ -366,7 +367,7 @@ namespace BrariTor
 
         private void DeleteBaseRows_Click(object sender, RoutedEventArgs e)
         {
-            if (readOnly) return;
+            if (readOnly || !CommitUpaEdits()) return;
             var selected = SelectedTableRows<BaseRow>(BaseGrid).Distinct().ToArray();
             if (selected.Length == 0) return;
             var affectedAssignments = matrixRows.Where(matrix => selected.Any(row => row.RowId == matrix.BaseRowId)).ToArray();
@@ -409,6 +410,7 @@ namespace BrariTor
                         or nameof(ResourceRow.ResourceType) or nameof(ResourceRow.Cost))
                         SynchronizeResource(row);
                     changed = true;
+                    if (!CommitUpaEdits()) return;
                     resourceView.Refresh();
                     ResourcesGrid.Items.Refresh();
                     StatusText.Text = "Resources updated in Matrix. Save Matrix to keep the changes.";

@@ -36,7 +36,7 @@ public partial class MatrixWindow
 
     private void AddResourceRow_Click(object sender, RoutedEventArgs e)
     {
-        if (readOnly) return;
+        if (readOnly || !CommitUpaEdits()) return;
 
         PushUndoSnapshot();
         var resource = new ResourceRow { ResourceId = Guid.NewGuid().ToString("N"), ResourceType = "Materials" };
@@ -52,7 +52,7 @@ public partial class MatrixWindow
 
     private void DeleteResourceRows_Click(object sender, RoutedEventArgs e)
     {
-        if (readOnly) return;
+        if (readOnly || !CommitUpaEdits()) return;
         var selected = SelectedTableRows<ResourceRow>(ResourcesGrid).Distinct().ToArray();
         if (selected.Length == 0) return;
         if (MessageBox.Show(this, $"Delete {selected.Length:N0} selected Resource row(s)? Assigned Matrix rows will keep their copied values.",
@@ -141,8 +141,11 @@ public partial class MatrixWindow
         finally { selectingBaseFromMatrix = false; }
     }
 
-    private void SetActiveBase_Click(object sender, RoutedEventArgs e) =>
+    private void SetActiveBase_Click(object sender, RoutedEventArgs e)
+    {
+        if (!CommitUpaEdits()) return;
         RefreshActiveBase((BaseGrid.CurrentCell.Item as BaseRow) ?? activeBase);
+    }
 
     private void ClearBaseSearch_Click(object sender, RoutedEventArgs e) => BaseSearchBox.Clear();
     private void ClearResourceSearch_Click(object sender, RoutedEventArgs e) => ResourceSearchBox.Clear();
@@ -248,7 +251,7 @@ public partial class MatrixWindow
 
     private void ApplyMatrixEdit(MatrixRow row, string? property)
     {
-        if (property is null || restoringUndo || !matrixRows.Contains(row)) return;
+        if (property is null || restoringUndo || !matrixRows.Contains(row) || !CommitUpaEdits()) return;
         var matrixProperty = typeof(MatrixRow).GetProperty(property);
         if (matrixProperty is null) return;
         if (matrixProperty.GetValue(row) is decimal number && number < 0)
@@ -345,6 +348,7 @@ public partial class MatrixWindow
 
     private void RecalculateItem_Click(object sender, RoutedEventArgs e)
     {
+        if (!CommitUpaEdits()) return;
         if (activeBase is null || !string.Equals(activeBase.Type?.Trim(), "P", StringComparison.OrdinalIgnoreCase))
         {
             StatusText.Text = "Select a Part (P) to recalculate its Matrix.";
@@ -355,11 +359,13 @@ public partial class MatrixWindow
         changed = true;
         MatrixGrid.Items.Refresh();
         BaseGrid.Items.Refresh();
+        UpdateMatrixSummary();
         StatusText.Text = "Item " + activeBase.Item + " recalculated. Save Matrix to keep the changes.";
     }
 
     private void RecalculateAll_Click(object sender, RoutedEventArgs e)
     {
+        if (!CommitUpaEdits()) return;
         PushUndoSnapshot();
         MatrixCalculator.RecalculateAll(baseRows, matrixRows, factors);
         ParetoCalculator.ApplyToBaseRows(baseRows);

@@ -104,7 +104,7 @@ public partial class MatrixWindow
 
     private void EditFactors_Click(object sender, RoutedEventArgs e)
     {
-        if (readOnly) return;
+        if (readOnly || !CommitUpaEdits()) return;
         var dialog = new ProjectDataWindow(ProjectTitleText.Text, projectPartyData, factors) { Owner = this };
         if (dialog.ShowDialog() != true) return;
 
@@ -117,6 +117,7 @@ public partial class MatrixWindow
         {
             MatrixCalculator.RecalculateAll(baseRows, matrixRows, factors);
             ParetoCalculator.ApplyToBaseRows(baseRows);
+            ApplyTitleTotals();
             MatrixGrid.Items.Refresh();
             BaseGrid.Items.Refresh();
             UpdateMatrixSummary();
@@ -137,7 +138,7 @@ public partial class MatrixWindow
 
     private void DeleteMatrixRows_Click(object sender, RoutedEventArgs e)
     {
-        if (readOnly) return;
+        if (readOnly || !CommitUpaEdits()) return;
         var rows = MatrixGrid.SelectedCells.Select(cell => cell.Item).OfType<MatrixRow>().Distinct().ToArray();
         if (rows.Length == 0) return;
         var parts = rows.Select(row => row.BaseRowId).Distinct(StringComparer.Ordinal).Count();
@@ -178,7 +179,7 @@ public partial class MatrixWindow
 
     private void ClearMatrixRowValues_Click(object sender, RoutedEventArgs e)
     {
-        if (readOnly) return;
+        if (readOnly || !CommitUpaEdits()) return;
         var rows = MatrixGrid.SelectedCells.Select(cell => cell.Item).OfType<MatrixRow>().Distinct().ToArray();
         if (rows.Length == 0 && MatrixGrid.CurrentItem is MatrixRow currentRow) rows = [currentRow];
         if (rows.Length == 0) return;
@@ -251,7 +252,7 @@ public partial class MatrixWindow
 
     private void ClearMatrixCells_Click(object sender, RoutedEventArgs e)
     {
-        if (readOnly) return;
+        if (readOnly || !CommitUpaEdits()) return;
         DataGridCellInfo[] selected = MatrixGrid.SelectedCells.Where(cell => cell.Item is MatrixRow).ToArray();
         if (selected.Length == 0 && MatrixGrid.CurrentCell.Item is MatrixRow) selected = [MatrixGrid.CurrentCell];
         if (selected.Length == 0) return;

@@ -250,6 +250,7 @@ public partial class MatrixWindow : Window
             StatusText.Text = "This project is read-only.";
             return;
         }
+        if (!CommitUpaEdits()) return;
         if (!navigationByResource && (activeBase is null || !string.Equals(activeBase.Type?.Trim(), "P", StringComparison.OrdinalIgnoreCase)))
         {
             StatusText.Text = "Select a Part (P) in Base before pasting Matrix cells.";

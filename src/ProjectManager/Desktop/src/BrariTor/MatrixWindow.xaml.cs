@@ -137,6 +137,7 @@ public partial class MatrixWindow : Window
             StatusText.Text = "This project is read-only.";
             return;
         }
+        if (!CommitUpaEdits()) return;
         if (navigationByResource)
         {
             StatusText.Text = "Switch to Navigator by Item and select a destination Part before pasting Matrix rows.";
