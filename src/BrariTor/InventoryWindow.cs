@@ -143,10 +143,20 @@ public partial class InventoryWindow : Window
         var menu = new ContextMenu { PlacementTarget = button, MaxHeight = 460 };
         var choices = new List<MenuItem>();
         var selectAll = new MenuItem { Header = "Select all values", StaysOpenOnClick = true };
-        selectAll.Click += (_, _) => { foreach (var choice in choices) choice.IsChecked = true; };
+        selectAll.Click += (_, _) =>
+        {
+            foreach (var choice in choices) choice.IsChecked = true;
+            filters.Remove(property);
+            RefreshViewAndTotals();
+        };
         menu.Items.Add(selectAll);
         var clearAll = new MenuItem { Header = "Clear selection", StaysOpenOnClick = true };
-        clearAll.Click += (_, _) => { foreach (var choice in choices) choice.IsChecked = false; };
+        clearAll.Click += (_, _) =>
+        {
+            foreach (var choice in choices) choice.IsChecked = false;
+            filters[property] = new HashSet<string>(StringComparer.CurrentCultureIgnoreCase);
+            RefreshViewAndTotals();
+        };
         menu.Items.Add(clearAll);
         menu.Items.Add(new Separator());
         foreach (var value in values)

@@ -22,7 +22,7 @@ public static partial class ProjectFile
     {
         var safeName = string.Concat(projectName.Trim().Select(c =>
             Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
-        return $"{safeName} {now:yyyy-MM-dd hh-mm tt}".ToLowerInvariant() + CurrentExtension;
+        return $"{safeName} {now.ToString("yyyy-MM-dd hh-mm tt", CultureInfo.InvariantCulture)}".ToLowerInvariant() + CurrentExtension;
     }
 
     public static string SuggestedCopyFileName(string projectPath, DateTimeOffset now)

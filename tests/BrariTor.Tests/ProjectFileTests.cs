@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using Xunit;
 
@@ -53,7 +54,8 @@ public class ProjectFileTests
     public async Task ClosedProjectIsReadOnlyUntilReopened()
     {
         var path = await CreateAsync();
-        var closed = await ProjectFile.SaveStatusAsync(path, await OpenAsync(path), "closed", Machine);
+        await ProjectFile.SaveStatusAsync(path, await OpenAsync(path), "closed", Machine);
+        var closed = await OpenAsync(path);
 
         var refusal = await Assert.ThrowsAsync<InvalidOperationException>(() => SaveMatrixAsync(path, closed, [Part("p1")], []));
         var reopened = await ProjectFile.SaveStatusAsync(path, closed, "active", Machine);
@@ -80,15 +82,28 @@ public class ProjectFileTests
     [Fact]
     public async Task DatedCopyTakesTheNameOfItsFile()
     {
-        var path = await CreateAsync();
+        var path = await ProjectFile.CreateAsync(Path.Combine(TestHome.NewFolder(), "Block A"), "Tower", "site1", Owner, Machine);
         var copyPath = Path.Combine(Path.GetDirectoryName(path)!, ProjectFile.SuggestedCopyFileName(path, new DateTimeOffset(2026, 12, 10, 15, 30, 0, TimeSpan.Zero)));
 
         ProjectFile.SaveCopy(path, copyPath, Site, Owner, true, Machine, false);
 
-        Assert.EndsWith("Tower 2026-12-10 03-30 pm.zct", copyPath);
-        Assert.Equal("Tower", (await OpenAsync(copyPath)).ProjectName);
+        Assert.EndsWith("Block A 2026-12-10 03-30 pm.zct", copyPath);
+        Assert.Equal("Block A", (await OpenAsync(copyPath)).ProjectName);
         Assert.Throws<IOException>(() => ProjectFile.SaveCopy(path, copyPath, Site, Owner, true, Machine, false));
         ProjectFile.SaveCopy(path, copyPath, Site, Owner, true, Machine, true);
+    }
+
+    [Fact]
+    public void DatedNamesStayTheSameOnASpanishLanguageMachine()
+    {
+        var spanish = CultureInfo.GetCultureInfo("es-VE");
+        var at = new DateTimeOffset(2026, 1, 5, 10, 0, 0, TimeSpan.Zero);
+
+        var name = TestHome.InCulture(spanish, () => ProjectFile.SuggestedFileName("Casa Azul", at));
+        var copy = TestHome.InCulture(spanish, () => ProjectFile.SuggestedCopyFileName(name, at.AddHours(5)));
+
+        Assert.Equal("casa azul 2026-01-05 10-00 am.zct", name);
+        Assert.Equal("casa azul 2026-01-05 03-00 pm.zct", copy);
     }
 
     [Fact]

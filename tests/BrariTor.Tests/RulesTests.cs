@@ -7,11 +7,8 @@ public class RulesTests
 {
     private static readonly string[] ResourceTypes = ["Labor", "Materials", "Equipments", "Rent"];
 
-    private static object? Convert(string cell, string field)
-    {
-        CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
-        return ResourceClipboard.ConvertCell(cell, typeof(ResourceRow).GetProperty(field)!, field, 2, ResourceTypes);
-    }
+    private static object? Convert(string cell, string field) => TestHome.InCulture(CultureInfo.InvariantCulture,
+        () => ResourceClipboard.ConvertCell(cell, typeof(ResourceRow).GetProperty(field)!, field, 2, ResourceTypes));
 
     [Fact]
     public void ClipboardCellsKeepQuotedTabsNewlinesAndQuotes()

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Runtime.CompilerServices;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -23,5 +24,14 @@ internal static class TestHome
         var folder = Path.Combine(Root, Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         return folder;
+    }
+
+    /// <summary>Runs a call under a culture, then gives the test back its own culture.</summary>
+    public static T InCulture<T>(CultureInfo culture, Func<T> call)
+    {
+        var previous = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = culture;
+        try { return call(); }
+        finally { CultureInfo.CurrentCulture = previous; }
     }
 }

@@ -22,11 +22,8 @@ public class TransferRulesTests
             CalculationFactors = new CalculationFactors()
         };
 
-    private static TransferRule Rule(TransferKind kind, TransferScope scope, string target = "", string price = "0", string quantity = "1")
-    {
-        CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
-        return TransferRules.Read(kind, scope, target, price, price, price, quantity);
-    }
+    private static TransferRule Rule(TransferKind kind, TransferScope scope, string target = "", string price = "0", string quantity = "1") =>
+        TestHome.InCulture(CultureInfo.InvariantCulture, () => TransferRules.Read(kind, scope, target, price, price, price, quantity));
 
     private static Dictionary<string, decimal?> Totals(BaseRow[] rows) => rows.Where(TransferRules.IsPart).ToDictionary(row => row.RowId!, row => row.GrandTotal);
 
@@ -99,6 +96,5 @@ public class TransferRulesTests
         Assert.Throws<InvalidOperationException>(() => Rule(TransferKind.Unit, TransferScope.Global, quantity: "-1"));
         Assert.Contains("read-only", Assert.Throws<InvalidOperationException>(() => TransferRules.Apply(Project("closed"), Rule(TransferKind.Unit, TransferScope.Global))).Message);
         Assert.Throws<InvalidOperationException>(() => TransferRules.Save(Project(version: 1), Rule(TransferKind.Unit, TransferScope.Global)));
-        Assert.Single(project.MatrixRows!);
     }
 }

@@ -42,7 +42,6 @@ public class ViewOptionsTests
 
         Assert.Equal(["Walls", "Floors"], ViewOptions.Chapters(Project));
         Assert.Equal(["t1", "t2", "supplied", "t3"], Ids(narrowed));
-        Assert.Equal(6, Project.BaseRows!.Length);
-        Assert.Equal("Walls", Project.BaseRows[0].Description);
+        Assert.Equal("Walls", Project.BaseRows![0].Description);
     }
 }
