@@ -517,7 +517,7 @@ public partial class MainWindow : Window
             await LocalCredentialStore.SaveAsync(
                 OwnerEmailBox.Text.Trim(), "owner", password);
             OwnerLoginPasswordBox.Clear();
-            await ApplyAuthenticatedUserAsync(ReadLoginUser(json, OwnerEmailBox.Text.Trim(), "owner"));
+            await ApplyAuthenticatedUserAsync(ReadLoginUser(json, new LoginUser(0, OwnerEmailBox.Text.Trim(), "", "", "owner")));
             await RestoreOwnerSessionAsync();
         }
         catch
@@ -529,7 +529,7 @@ public partial class MainWindow : Window
             {
                 OwnerLoginPasswordBox.Clear();
                 OwnerLoginPanel.Visibility = Visibility.Collapsed;
-                await ApplyAuthenticatedUserAsync(new LoginUser(0, localOwner.Email, "Owner", "", localOwner.Role));
+                await ApplyAuthenticatedUserAsync(LocalUser(localOwner));
                 MessageText.Text =
                     "Owner signed in offline. Server administration is unavailable until Internet returns.";
             }
@@ -586,7 +586,7 @@ public partial class MainWindow : Window
                 null, DataProtectionScope.CurrentUser));
             await LocalCredentialStore.SaveAsync(email, "operator", password);
             OperatorLoginPanel.Visibility = Visibility.Collapsed;
-            await ApplyAuthenticatedUserAsync(ReadLoginUser(payload, email, "operator"));
+            await ApplyAuthenticatedUserAsync(ReadLoginUser(payload, new LoginUser(0, email, "", "", "operator")));
             MessageText.Text = "Operator " + email + " signed in successfully. Local projects are available on this active PC.";
         }
         catch
@@ -598,7 +598,7 @@ public partial class MainWindow : Window
             {
                 OperatorLoginPasswordBox.Clear();
                 OperatorLoginPanel.Visibility = Visibility.Collapsed;
-                await ApplyAuthenticatedUserAsync(new LoginUser(0, localOperator.Email, localOperator.Email, "", localOperator.Role));
+                await ApplyAuthenticatedUserAsync(LocalUser(localOperator));
                 MessageText.Text = "Operator " + email + " signed in offline. Authorized local projects are available.";
             }
             else
@@ -607,21 +607,6 @@ public partial class MainWindow : Window
                     "The server could not be reached and the offline password was not validated.");
             }
         }
-    }
-
-    // The signed-in user from a login answer, read as UnifiedLogin_Click reads it.
-    private static LoginUser ReadLoginUser(string json, string email, string role)
-    {
-        using var document = JsonDocument.Parse(json);
-        var root = document.RootElement;
-        return new LoginUser(
-            root.GetProperty("user_id").GetInt32(),
-            root.GetProperty("email").GetString() ?? email,
-            root.TryGetProperty("full_name", out var fullName) && fullName.ValueKind != JsonValueKind.Null
-                ? fullName.GetString() ?? "" : "",
-            root.TryGetProperty("phone", out var phone) && phone.ValueKind != JsonValueKind.Null
-                ? phone.GetString() ?? "" : "",
-            root.GetProperty("role").GetString() ?? role);
     }
 
     private void ForgotOwnerPassword_Click(object sender, RoutedEventArgs e)

@@ -24,6 +24,11 @@ public partial class MainWindow : Window
     {
         public string Display => $"{FullName} — {Role}";
     }
+
+    // A user known only from the offline credential store.
+    private static LoginUser LocalUser(LocalCredentialStore.LocalCredential credential) =>
+        new(0, credential.Email, credential.Role == "owner" ? "Owner" : credential.Email, "", credential.Role);
+
     private sealed record OperatorInfo(int Id, string Email, string FullName, string Phone, string Status, bool HasPassword)
     {
         public string DisplayName => string.IsNullOrWhiteSpace(FullName) ? Email : $"{FullName} ({Email})";
@@ -124,7 +129,7 @@ public partial class MainWindow : Window
             foreach (var credential in await LocalCredentialStore.ActiveUsersAsync())
             {
                 if (authorized == null || credential.Role == "owner" || authorized.Contains(credential.Email))
-                    UnifiedUserBox.Items.Add(new LoginUser(0, credential.Email, credential.Role == "owner" ? "Owner" : credential.Email, "", credential.Role));
+                    UnifiedUserBox.Items.Add(LocalUser(credential));
             }
         }
 

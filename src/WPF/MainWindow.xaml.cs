@@ -49,22 +49,7 @@ public partial class MainWindow
                 return;
             }
 
-            using var document = JsonDocument.Parse(text);
-            var root = document.RootElement;
-            var authenticatedUser = selected with
-            {
-                Id = root.GetProperty("user_id").GetInt32(),
-                Email = root.GetProperty("email").GetString() ?? selected.Email,
-                FullName = root.TryGetProperty("full_name", out var fullName) && fullName.ValueKind != JsonValueKind.Null
-                    ? fullName.GetString() ?? selected.FullName
-                    : selected.FullName,
-                Phone = root.TryGetProperty("phone", out var phone) && phone.ValueKind != JsonValueKind.Null
-                    ? phone.GetString() ?? selected.Phone
-                    : selected.Phone,
-                // Role from server-side verification — never re-derived from the
-                // clicked user.
-                Role = root.GetProperty("role").GetString() ?? selected.Role
-            };
+            var authenticatedUser = ReadLoginUser(text, selected);
 
             Directory.CreateDirectory(DataDirectory);
             await File.WriteAllBytesAsync(
@@ -91,5 +76,26 @@ public partial class MainWindow
             await ApplyAuthenticatedUserAsync(selected with { Role = offlineMatch.Role });
             MessageText.Text = $"{selected.Display} signed in offline. Server changes are unavailable.";
         }
+    }
+
+    // The signed-in user from a login answer; what the answer leaves out is kept from the selected user.
+    private static LoginUser ReadLoginUser(string text, LoginUser selected)
+    {
+        using var document = JsonDocument.Parse(text);
+        var root = document.RootElement;
+        return selected with
+        {
+            Id = root.GetProperty("user_id").GetInt32(),
+            Email = root.GetProperty("email").GetString() ?? selected.Email,
+            FullName = root.TryGetProperty("full_name", out var fullName) && fullName.ValueKind != JsonValueKind.Null
+                ? fullName.GetString() ?? selected.FullName
+                : selected.FullName,
+            Phone = root.TryGetProperty("phone", out var phone) && phone.ValueKind != JsonValueKind.Null
+                ? phone.GetString() ?? selected.Phone
+                : selected.Phone,
+            // Role from server-side verification — never re-derived from the
+            // clicked user.
+            Role = root.GetProperty("role").GetString() ?? selected.Role
+        };
     }
 }
