@@ -143,20 +143,10 @@ public partial class InventoryWindow : Window
         var menu = new ContextMenu { PlacementTarget = button, MaxHeight = 460 };
         var choices = new List<MenuItem>();
         var selectAll = new MenuItem { Header = "Select all values", StaysOpenOnClick = true };
-        selectAll.Click += (_, _) =>
-        {
-            foreach (var choice in choices) choice.IsChecked = true;
-            filters.Remove(property);
-            RefreshViewAndTotals();
-        };
+        selectAll.Click += (_, _) => { foreach (var choice in choices) choice.IsChecked = true; ApplyChecked(); };
         menu.Items.Add(selectAll);
         var clearAll = new MenuItem { Header = "Clear selection", StaysOpenOnClick = true };
-        clearAll.Click += (_, _) =>
-        {
-            foreach (var choice in choices) choice.IsChecked = false;
-            filters[property] = new HashSet<string>(StringComparer.CurrentCultureIgnoreCase);
-            RefreshViewAndTotals();
-        };
+        clearAll.Click += (_, _) => { foreach (var choice in choices) choice.IsChecked = false; ApplyChecked(); };
         menu.Items.Add(clearAll);
         menu.Items.Add(new Separator());
         foreach (var value in values)
@@ -169,20 +159,23 @@ public partial class InventoryWindow : Window
                 StaysOpenOnClick = true,
                 Tag = value
             };
-            item.Click += (_, _) =>
-            {
-                var checkedValues = choices.Where(choice => choice.IsChecked)
-                    .Select(choice => choice.Tag as string ?? "")
-                    .ToHashSet(StringComparer.CurrentCultureIgnoreCase);
-                if (checkedValues.Count == values.Length) filters.Remove(property);
-                else filters[property] = checkedValues;
-                RefreshViewAndTotals();
-            };
+            item.Click += (_, _) => ApplyChecked();
             choices.Add(item);
             menu.Items.Add(item);
         }
         menu.IsOpen = true;
         e.Handled = true;
+
+        // The ticked values become the column's filter; all of them remove it.
+        void ApplyChecked()
+        {
+            var checkedValues = choices.Where(choice => choice.IsChecked)
+                .Select(choice => choice.Tag as string ?? "")
+                .ToHashSet(StringComparer.CurrentCultureIgnoreCase);
+            if (checkedValues.Count == values.Length) filters.Remove(property);
+            else filters[property] = checkedValues;
+            RefreshViewAndTotals();
+        }
     }
     private void Search_Changed(object sender, TextChangedEventArgs e)
     {

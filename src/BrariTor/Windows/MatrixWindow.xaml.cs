@@ -250,7 +250,6 @@ public partial class MatrixWindow : Window
             StatusText.Text = "This project is read-only.";
             return;
         }
-        if (!CommitUpaEdits()) return;
         if (!navigationByResource && (activeBase is null || !string.Equals(activeBase.Type?.Trim(), "P", StringComparison.OrdinalIgnoreCase)))
         {
             StatusText.Text = "Select a Part (P) in Base before pasting Matrix cells.";
@@ -258,7 +257,7 @@ public partial class MatrixWindow : Window
         }
         try
         {
-            if (!CommitMatrixEditIfNeeded())
+            if (!CommitUpaEdits())
             {
                 StatusText.Text = "Finish editing the current Matrix cell before pasting.";
                 return;
