@@ -514,10 +514,11 @@ public partial class MainWindow : Window
             var encrypted = ProtectedData.Protect(Encoding.UTF8.GetBytes(json),
                 null, DataProtectionScope.CurrentUser);
             await File.WriteAllBytesAsync(SessionFile, encrypted);
+            var user = ReadLoginUser(json, new LoginUser(0, OwnerEmailBox.Text.Trim(), "", "", "owner"));
             await LocalCredentialStore.SaveAsync(
-                OwnerEmailBox.Text.Trim(), "owner", password);
+                OwnerEmailBox.Text.Trim(), user.Role, password);
             OwnerLoginPasswordBox.Clear();
-            await ApplyAuthenticatedUserAsync(ReadLoginUser(json, new LoginUser(0, OwnerEmailBox.Text.Trim(), "", "", "owner")));
+            await ApplyAuthenticatedUserAsync(user);
             await RestoreOwnerSessionAsync();
         }
         catch
