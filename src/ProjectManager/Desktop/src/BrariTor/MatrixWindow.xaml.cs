@@ -235,6 +235,7 @@ public partial class MatrixWindow : Window
 
     private void CopyResourceDescriptions_Click(object sender, RoutedEventArgs e)
     {
+        if (ProjectSession.DenyCopy(message => StatusText.Text = message)) return;
         if (!CommitUpaEdits()) return;
         var selectedSet = SelectedTableRows<ResourceRow>(ResourcesGrid).ToHashSet();
         ResourceRow[] rows = resourceView.OfType<ResourceRow>().Where(selectedSet.Contains).ToArray();
