@@ -84,8 +84,9 @@ public partial class MatrixWindow
                     ? Visibility.Visible : Visibility.Collapsed;
         };
         // Typing selects (replaces) a prefilled value first.
-        searchBox.PreviewKeyDown += (_, ke) => { if (ke.Key is not (Key.Tab or Key.Escape or Key.Enter or Key.Up or Key.Down or Key.PageUp or Key.PageDown or Key.Back or Key.Delete)) searchBox.SelectAll(); };
-        menu.PreviewTextInput += (_, _) => searchBox.SelectAll();
+        var replacePrefilled = true;
+        searchBox.PreviewKeyDown += (_, ke) => { if (replacePrefilled && ke.Key is not (Key.Tab or Key.Escape or Key.Enter or Key.Up or Key.Down or Key.PageUp or Key.PageDown or Key.Back or Key.Delete)) searchBox.SelectAll(); };
+        menu.PreviewTextInput += (_, _) => { if (replacePrefilled) searchBox.SelectAll(); replacePrefilled = false; };
         // The arrow keys step through the visible values.
         menu.PreviewKeyDown += (_, ke) =>
         {
