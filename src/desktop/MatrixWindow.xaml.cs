@@ -328,6 +328,7 @@ public partial class MatrixWindow
         foreach (var row in baseRows.Where(candidate => linkedRows.Any(link => link.BaseRowId == candidate.RowId)).ToArray())
             MatrixCalculator.RecalculateItem(row, matrixRows, factors);
         ParetoCalculator.ApplyToBaseRows(baseRows);
+        ApplyTitleTotals();
         MatrixGrid.Items.Refresh();
         BaseGrid.Items.Refresh();
         ResourcesGrid.Items.Refresh();
@@ -344,6 +345,7 @@ public partial class MatrixWindow
         foreach (var row in baseRows.Where(row => row.RowId is not null && baseIds.Contains(row.RowId)))
             MatrixCalculator.RecalculateItem(row, matrixRows, factors);
         ParetoCalculator.ApplyToBaseRows(baseRows);
+        ApplyTitleTotals();
     }
 
     private void RecalculateItem_Click(object sender, RoutedEventArgs e)
