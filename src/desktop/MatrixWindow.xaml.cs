@@ -28,6 +28,7 @@ public partial class MatrixWindow
         foreach (var baseRow in baseRows.Where(row => row.RowId is not null && affected.Contains(row.RowId)))
             MatrixCalculator.RecalculateItem(baseRow, matrixRows, factors);
         ParetoCalculator.ApplyToBaseRows(baseRows);
+        ApplyTitleTotals();
         matrixView.Refresh();
         MatrixGrid.Items.Refresh();
         BaseGrid.Items.Refresh();
