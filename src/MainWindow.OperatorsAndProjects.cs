@@ -218,7 +218,7 @@ public partial class MainWindow : Window
             {
                 Title = "Save BRIBEVIK Project",
                 Filter = "BRIBEVIK project (*.zct)|*.zct",
-                DefaultExt = ".zct", AddExtension = true,
+                DefaultExt = ProjectFile.CurrentExtension, AddExtension = true,
                 InitialDirectory = ProjectFile.ProjectsDirectory,
                 FileName = ProjectFile.SuggestedFileName(dialog.ProjectName, DateTimeOffset.Now)
             };
@@ -372,8 +372,8 @@ public partial class MainWindow : Window
             return;
         }
         var extension = Path.GetExtension(argument);
-        if (!File.Exists(argument) || (!string.Equals(extension, ".zct", StringComparison.OrdinalIgnoreCase) &&
-            !string.Equals(extension, ".bribevik", StringComparison.OrdinalIgnoreCase)))
+        if (!File.Exists(argument) || (!string.Equals(extension, ProjectFile.CurrentExtension, StringComparison.OrdinalIgnoreCase) &&
+            !string.Equals(extension, ProjectFile.LegacyExtension, StringComparison.OrdinalIgnoreCase)))
         {
             return;
         }

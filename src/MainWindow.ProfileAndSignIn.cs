@@ -15,7 +15,7 @@ namespace BrariTor;
 
 public partial class MainWindow : Window
 {
-    private async Task<ProfileSaveResult> SaveProfileFromP07Async(ProfileEditWindow dialog)
+    private async Task<ProfileSaveResult> SaveProfileFromDialogAsync(ProfileEditWindow dialog)
     {
         if (authenticatedEmail is null || authenticatedRole is null)
             return new ProfileSaveResult(false,

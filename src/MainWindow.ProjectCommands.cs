@@ -51,7 +51,7 @@ public partial class MainWindow : Window
                     edit = new ParetoReportWindow(query);
                 else if (table == "UpaReport")
                 {
-                    if (project.MatrixRows?.Any(row => MatrixCalculator.IsNonHourlyRent(row.ResourceType, row.Unit)) == true) throw new InvalidOperationException("Rent requires Unit = HR. Convert the supplier rate to a cost per hour in Resources.");
+                    if (project.MatrixRows?.Any(row => MatrixCalculator.IsNonHourlyRent(row.ResourceType, row.Unit)) == true) throw new InvalidOperationException(MatrixCalculator.HourlyRentRequired);
                     edit = new UpaReportWindow(query, readOnly ? null : async logo =>
                     {
                         project = await ProjectFile.SaveReportLogoAsync(authenticatedPath, project, logo, site, authenticatedEmail, isOwner, machineId);
@@ -135,7 +135,7 @@ public partial class MainWindow : Window
             UpdateActiveProjectDisplay();
             ProjectAccessButton.IsEnabled = ProjectStatusButton.IsEnabled = CanManageProject(currentProject);
             ProjectMessage.Text = "Project access list saved successfully.";
-            MessageBox.Show(currentProject.FormatVersion == 3 ? "Access saved on the BRIBEVIK server. Only these emails can open this encrypted project, on any licensed BRIBEVIK site." : "Authorized estimators were saved in the BRIBEVIK project.\n\nThe project is not encrypted yet because the BRIBEVIK server could not be reached.", "BrariTor", MessageBoxButton.OK, MessageBoxImage.Information);
+            MessageBox.Show(currentProject.FormatVersion == ProjectFile.EncryptedVersion ? "Access saved on the BRIBEVIK server. Only these emails can open this encrypted project, on any licensed BRIBEVIK site." : "Authorized estimators were saved in the BRIBEVIK project.\n\nThe project is not encrypted yet because the BRIBEVIK server could not be reached.", "BrariTor", MessageBoxButton.OK, MessageBoxImage.Information);
         }
         catch (Exception ex) { ProjectMessage.Text = $"Project access could not be saved: {ex.Message}"; }
     }

@@ -571,7 +571,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var window = new ProfileEditWindow(authenticatedFullName, authenticatedPhone, authenticatedEmail, authenticatedRole, SaveProfileFromP07Async)
+        var window = new ProfileEditWindow(authenticatedFullName, authenticatedPhone, authenticatedEmail, authenticatedRole, SaveProfileFromDialogAsync)
         {
             Owner = this
         };

@@ -96,9 +96,9 @@ public partial class MainWindow : Window
         {
             try
             {
-                var (email, token) = await ReadActaIdentityAsync();
+                var (actaId, actaSignature) = await ReadActaIdentityAsync();
                 using var response = await Http.PostAsJsonAsync("https://portal.example/desktop/api/users-for-login.php",
-                    new { email, token, machine_id = machineId });
+                    new { email = actaId, token = actaSignature, machine_id = machineId });
                 if (response.IsSuccessStatusCode)
                 {
                     using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
@@ -160,9 +160,9 @@ public partial class MainWindow : Window
 
         try
         {
-            var (email, token) = await ReadActaIdentityAsync();
+            var (actaId, actaSignature) = await ReadActaIdentityAsync();
             using var response = await Http.PostAsJsonAsync("https://portal.example/desktop/api/users-for-login.php",
-                new { email, token, machine_id = machineId });
+                new { email = actaId, token = actaSignature, machine_id = machineId });
             if (response.IsSuccessStatusCode)
             {
                 using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync());

@@ -62,8 +62,8 @@ public partial class MainWindow : Window
         ProjectKeys.Configure(ApiBase, ReadSessionTokenAsync, machineId);
         var startupArgs = Environment.GetCommandLineArgs().Skip(1).FirstOrDefault();
         pendingProjectPath = !string.IsNullOrWhiteSpace(startupArgs) &&
-            (string.Equals(Path.GetExtension(startupArgs), ".zct", StringComparison.OrdinalIgnoreCase) ||
-             string.Equals(Path.GetExtension(startupArgs), ".bribevik", StringComparison.OrdinalIgnoreCase))
+            (string.Equals(Path.GetExtension(startupArgs), ProjectFile.CurrentExtension, StringComparison.OrdinalIgnoreCase) ||
+             string.Equals(Path.GetExtension(startupArgs), ProjectFile.LegacyExtension, StringComparison.OrdinalIgnoreCase))
             ? startupArgs
             : null;
         pendingProtocolAction = startupArgs?.StartsWith("bribevik://", StringComparison.OrdinalIgnoreCase) == true

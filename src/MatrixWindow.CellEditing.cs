@@ -8,7 +8,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using WinClipboard = System.Windows.Clipboard;
 
 namespace BrariTor;
 
@@ -222,7 +221,7 @@ public partial class MatrixWindow : Window
             cells = [grid.CurrentCell];
         var rows = cells.Select(cell => cell.Item).ToHashSet();
         var columns = TableColumns(grid).Where(column => completeRows || cells.Any(cell => cell.Column == column)).ToArray();
-        WinClipboard.SetText(ResourceClipboard.WriteCells(grid.Items.Cast<object>().Where(rows.Contains).Select(row =>
+        Clipboard.SetText(ResourceClipboard.WriteCells(grid.Items.Cast<object>().Where(rows.Contains).Select(row =>
             columns.Select(column => completeRows || cells.Any(cell => cell.Item == row && cell.Column == column) ?
                 Convert.ToString(row.GetType().GetProperty(column.SortMemberPath!)?.GetValue(row), CultureInfo.CurrentCulture) ?? "" : ""))));
         hasMatrixCellClipboard = false;
@@ -233,15 +232,15 @@ public partial class MatrixWindow : Window
 
     private object ConvertTableValue(object row, string property, string value)
     {
-        var api = row.GetType().GetProperty(property) ?? throw new InvalidOperationException("Unknown column.");
-        if (row is BaseRow && property == "Type")
+        var field = row.GetType().GetProperty(property) ?? throw new InvalidOperationException("Unknown column.");
+        if (row is BaseRow baseRow && property == "Type")
         {
             var type = value.Trim().ToUpperInvariant();
             if (type is not ("P" or "T")) throw new InvalidOperationException("Base Type must be P or T.");
-            if (type is "T" && matrixRows.Any(line => line.BaseRowId == ((BaseRow)row).RowId)) throw new InvalidOperationException("Remove assigned Matrix rows before converting a Part to a Title.");
+            if (type is "T" && matrixRows.Any(line => line.BaseRowId == baseRow.RowId)) throw new InvalidOperationException("Remove assigned Matrix rows before converting a Part to a Title.");
             return type;
         }
         if (row is BaseRow && property == "Order" && int.TryParse(value, out int number)) return number.ToString("D4", CultureInfo.InvariantCulture);
-        return ResourceClipboard.ConvertCell(value, api, property, 1, TableTypes.ResourceTypes);
+        return ResourceClipboard.ConvertCell(value, field, property, 1, TableTypes.ResourceTypes);
     }
 }

@@ -156,7 +156,7 @@ public partial class MatrixWindow : Window
         }
         if (matrixRowClipboard.Any(row => MatrixCalculator.IsNonHourlyRent(row.ResourceType, row.Unit)))
         {
-            StatusText.Text = "Rent requires Unit = HR. Convert the supplier rate to a cost per hour in Resources.";
+            StatusText.Text = MatrixCalculator.HourlyRentRequired;
             return;
         }
 

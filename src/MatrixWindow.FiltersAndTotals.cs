@@ -231,7 +231,7 @@ public partial class MatrixWindow
 
         var nonHourlyRentCount = visible.Count(row => MatrixCalculator.IsNonHourlyRent(row.ResourceType, row.Unit));
         if (nonHourlyRentCount > 0 && MatrixSummaryText != null)
-            MatrixSummaryText.Text += $"   |   {nonHourlyRentCount:N0} non-hourly rental(s). Rent requires Unit = HR. Convert the supplier rate to a cost per hour in Resources.";
+            MatrixSummaryText.Text += $"   |   {nonHourlyRentCount:N0} non-hourly rental(s). {MatrixCalculator.HourlyRentRequired}";
 
         UpdateResourceDaysFactor();
         UpdateBaseTotals();

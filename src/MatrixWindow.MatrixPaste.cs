@@ -6,12 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using QColor = System.Windows.Media.Color;
-using WpfBrushes = System.Windows.Media.Brushes;
-using WpfBrush = System.Windows.Media.Brush;
-using WpfDataGrid = System.Windows.Controls.DataGrid;
-using WpfComboBox = System.Windows.Controls.ComboBox;
-using WpfResourceDictionary = System.Windows.ResourceDictionary;
 
 namespace BrariTor;
 
@@ -235,7 +229,7 @@ public partial class MatrixWindow : Window
 
         if (selected.Any(resource => MatrixCalculator.IsNonHourlyRent(resource.ResourceType, resource.Unit)))
         {
-            StatusText.Text = "Rent requires Unit = HR. Convert the supplier rate to a cost per hour in Resources.";
+            StatusText.Text = MatrixCalculator.HourlyRentRequired;
             return;
         }
 

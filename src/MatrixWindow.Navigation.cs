@@ -198,11 +198,11 @@ public partial class MatrixWindow : Window
             return !navigationByResource && activeBase is not null && string.Equals(activeBase.Type?.Trim(), "P", StringComparison.OrdinalIgnoreCase);
         if (item is not MatrixRow row)
             return false;
-        var item2 = baseRows.FirstOrDefault(candidate => candidate.RowId == row.BaseRowId);
-        if (item2 is null || !string.Equals(item2.Type?.Trim(), "P", StringComparison.OrdinalIgnoreCase) || !MatchesBaseCriteria(item2) || !MatchesMatrixCriteria(row)) return false;
+        var ownerBase = baseRows.FirstOrDefault(candidate => candidate.RowId == row.BaseRowId);
+        if (ownerBase is null || !string.Equals(ownerBase.Type?.Trim(), "P", StringComparison.OrdinalIgnoreCase) || !MatchesBaseCriteria(ownerBase) || !MatchesMatrixCriteria(row)) return false;
         if (navigationByResource)
             return activeResourceKey is null || MatchesActiveResource(row);
-        return activeBase is not null && string.Equals(item2.RowId, activeBase.RowId, StringComparison.Ordinal);
+        return activeBase is not null && string.Equals(ownerBase.RowId, activeBase.RowId, StringComparison.Ordinal);
     }
 
     private bool MatchesMatrixCriteria(MatrixRow row) =>

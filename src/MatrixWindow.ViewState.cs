@@ -13,7 +13,6 @@ using System.Printing;
 using System.Runtime.InteropServices;
 using System.Text.Json.Serialization;
 using Microsoft.Win32;
-using WpfApplication = System.Windows.Application;
 
 namespace BrariTor;
 

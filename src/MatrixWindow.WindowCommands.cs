@@ -62,7 +62,7 @@ public partial class MatrixWindow
         var dialog = new Microsoft.Win32.SaveFileDialog
         {
             Title = "Save As — BRIBEVIK Project", Filter = "BRIBEVIK project (*.zct)|*.zct",
-            DefaultExt = ".zct", AddExtension = true,
+            DefaultExt = ProjectFile.CurrentExtension, AddExtension = true,
             InitialDirectory = System.IO.Path.GetDirectoryName(projectFilePath) ?? ProjectFile.ProjectsDirectory,
             FileName = ProjectFile.SuggestedCopyFileName(projectFilePath, now)
         };

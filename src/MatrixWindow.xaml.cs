@@ -26,7 +26,7 @@ public partial class MatrixWindow : Window
             .Where(plan => plan.lines.Length > 0).ToArray();
         if (plans.Any(plan => plan.lines.Any(row => MatrixCalculator.IsNonHourlyRent(row.ResourceType, row.Unit))))
         {
-            StatusText.Text = "Rent requires Unit = HR. Convert the supplier rate to a cost per hour in Resources.";
+            StatusText.Text = MatrixCalculator.HourlyRentRequired;
             return;
         }
         int cloned = 0;

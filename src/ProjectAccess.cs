@@ -14,7 +14,7 @@ namespace BrariTor
     /// are preserved on save, but the copy flow is blocked.</param>
     /// <param name="ValidUntil">Cache TTL — app may reuse offline until this instant.</param>
     /// <param name="OwnerEmail">Project owner's email (empty for public_site projects).</param>
-    /// <param name="Members">Projekt-Mitglieder (owner first, then shared_with). May be empty
+    /// <param name="Members">Project members (owner first, then shared_with). May be empty
     /// if the server did not return the field — in that case the trial check fails gracefully.</param>
     /// <param name="FromCache">True when the resolve was served from the 24h cache (offline mode).</param>
     public sealed record ProjectAccess(

@@ -174,7 +174,7 @@ public static partial class ProjectFile
         if (!string.Equals(extension, Path.GetExtension(destination), StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("Keep the same project file extension for the copy.");
         if (ProjectSession.CopyRestricted)
-            throw new UnauthorizedAccessException("This project was shared with you by another BRIBEVIK site. You can work in it, but copying, Save As, export and print are reserved for the project owner.");
+            throw new UnauthorizedAccessException(ProjectSession.CopyRestrictedMessage);
         if (string.IsNullOrWhiteSpace(email)) { site = ProjectSession.Site; email = ProjectSession.Email; isOwner = ProjectSession.IsSiteOwner; }
         var json = System.IO.File.ReadAllText(source);
         BribevikProject project;
@@ -184,7 +184,7 @@ public static partial class ProjectFile
             var envelope = ReadEnvelope(json);
             var access = ProjectKeys.TryGetCached(envelope.ProjectId, email) ?? throw new UnauthorizedAccessException("Open the project once with Internet before saving a copy.");
             if (access.CopyRestricted)
-                throw new UnauthorizedAccessException("This project was shared with you by another BRIBEVIK site. You can work in it, but copying, Save As, export and print are reserved for the project owner.");
+                throw new UnauthorizedAccessException(ProjectSession.CopyRestrictedMessage);
             project = Decrypt(envelope, access);
         }
         else
@@ -535,7 +535,7 @@ public static partial class ProjectFile
         string machineId)
     {
         Directory.CreateDirectory(ProjectsDirectory);
-        foreach (var path in Directory.EnumerateFiles(ProjectsDirectory, "*.zct"))
+        foreach (var path in Directory.EnumerateFiles(ProjectsDirectory, "*" + CurrentExtension))
         {
             try
             {
@@ -603,8 +603,8 @@ public static partial class ProjectFile
                 normalized = normalized.PadLeft(width, '0');
             }
 
-            if (orderNode is System.Text.Json.Nodes.JsonValue value2 &&
-                value2.TryGetValue<long>(out _) ||
+            if (orderNode is System.Text.Json.Nodes.JsonValue numericOrder &&
+                numericOrder.TryGetValue<long>(out _) ||
                 width > 0 && row.ContainsKey("OrderWidth"))
             {
                 row["Order"] = normalized;
