@@ -19,14 +19,14 @@ public partial class MatrixWindow : Window
         var columns = TableColumns(grid);
         if (itemList) columns = new[] { "Item", "Description", "Unit", "Quantity" }.Select(name => columns.First(column => column.SortMemberPath == name)).ToArray();
         int columnStart = append || itemList ? 0 : Math.Max(0, Array.FindIndex(columns, column => forcedColumn is null ? ReferenceEquals(column, grid.CurrentColumn) : column.SortMemberPath == forcedColumn));
-        var rows = ((System.Collections.IEnumerable)grid.Items).Cast<object>().Where(row => row is BaseRow or ResourceRow).ToList();
+        var rows = grid.Items.Cast<object>().Where(row => row is BaseRow or ResourceRow).ToList();
         int rowStart = append ? rows.Count : rows.IndexOf(grid.CurrentCell.Item); if (rowStart < 0) rowStart = rows.Count;
         List<(object Target, System.Reflection.PropertyInfo Property, object? Value)> updates = []; var added = new List<object>(); var newParts = new List<BaseRow>();
         var selectedCells = grid.SelectedCells.Where(cell => cell.Item is BaseRow or ResourceRow).ToArray();
         if (!append && forcedColumn is null && cells.Count == 1 && cells[0].Length == 1 && selectedCells.Length > 1 && selectedCells.All(cell => cell.Column == selectedCells[0].Column))
             foreach (var cell in selectedCells.Where(cell => !cell.Column.IsReadOnly)) updates.Add((cell.Item, cell.Item.GetType().GetProperty(cell.Column.SortMemberPath)!, ConvertTableValue(cell.Item, cell.Column.SortMemberPath!, cells[0][0])));
         else {
-            if (cells[0].Length > 1 && string.Equals(cells[0][0]?.ToString(), Convert.ToString(columns[columnStart].Header), StringComparison.OrdinalIgnoreCase)) cells.RemoveAt(0);
+            if (cells[0].Length > 1 && string.Equals(cells[0][0], Convert.ToString(columns[columnStart].Header), StringComparison.OrdinalIgnoreCase)) cells.RemoveAt(0);
             for (int rowIndex = 0; rowIndex < cells.Count; rowIndex++)
             {
                 object target;
@@ -127,7 +127,7 @@ public partial class MatrixWindow : Window
     {
         if (readOnly || !CommitUpaEdits()) return;
         var columns = TableColumns(grid);
-        var duplicates = ((System.Collections.IEnumerable)grid.Items).Cast<object>().Where(row => row is BaseRow or ResourceRow).ToArray()
+        var duplicates = grid.Items.Cast<object>().Where(row => row is BaseRow or ResourceRow).ToArray()
             .GroupBy(row => ResourceClipboard.WriteCells([columns.Select(column => Convert.ToString(row.GetType().GetProperty(column.SortMemberPath!)?.GetValue(row), CultureInfo.InvariantCulture) ?? "")]))
             .SelectMany(group => group.Skip(1).Select(row => (Duplicate: row, Original: group.First()))).ToArray();
         if (duplicates.Length == 0) { StatusText.Text = "No identical rows found."; return; }

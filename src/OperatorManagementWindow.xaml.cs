@@ -47,9 +47,9 @@ public partial class OperatorManagementWindow : Window
             OperatorsList.Items.Add(new ManagedOperator(0, currentOwnerEmail, string.IsNullOrWhiteSpace(ownerFullName) ? "Owner" : ownerFullName, string.IsNullOrWhiteSpace(ownerPhone) ? "" : ownerPhone, "Owner · active"));
             foreach (var item in document.RootElement.GetProperty("operators").EnumerateArray())
             {
-                var id = item.GetProperty("email").GetString() ?? "";
-                if (string.Equals(id, currentOwnerEmail, StringComparison.OrdinalIgnoreCase)) continue;
-                OperatorsList.Items.Add(new ManagedOperator(item.GetProperty("id").GetInt32(), id, item.GetProperty("full_name").GetString() ?? "Profile incomplete", item.GetProperty("phone").GetString() ?? "No phone", item.GetProperty("status").GetString() ?? "unknown"));
+                var email = item.GetProperty("email").GetString() ?? "";
+                if (string.Equals(email, currentOwnerEmail, StringComparison.OrdinalIgnoreCase)) continue;
+                OperatorsList.Items.Add(new ManagedOperator(item.GetProperty("id").GetInt32(), email, item.GetProperty("full_name").GetString() ?? "Profile incomplete", item.GetProperty("phone").GetString() ?? "No phone", item.GetProperty("status").GetString() ?? "unknown"));
             }
             MessageText.Foreground = new SolidColorBrush(Color.FromRgb(82, 102, 115));
             MessageText.Text = OperatorsList.Items.Count <= 1 ? "No operators are registered." : "Select an operator to suspend, reactivate or transfer ownership. The Owner row is read-only.";

@@ -413,7 +413,7 @@ public partial class UpaReportWindow : Window
         try
         {
             using var file = File.OpenRead(dialog.FileName);
-            if (file.Length is <= 0 or > 2_097_152)
+            if (file.Length is <= 0 or > ReportBranding.MaxLogoBytes)
                 throw new InvalidDataException("Choose a PNG or JPEG image up to 2 MB.");
             var bytes = new byte[(int)file.Length];
             file.ReadExactly(bytes);
