@@ -31,7 +31,7 @@ public partial class MatrixWindow : Window
         }
 
         static string CellText(DataGridCellInfo cell) =>
-            Convert.ToString(typeof(MatrixRow).GetProperty(cell.Column.SortMemberPath ?? "")?.GetValue((MatrixRow)cell.Item),
+            Convert.ToString(typeof(MatrixRow).GetProperty(cell.Column.SortMemberPath ?? "")?.GetValue(cell.Item),
                 CultureInfo.CurrentCulture) ?? "";
 
         try

@@ -426,8 +426,7 @@ public partial class MatrixWindow
     {
         var parts = baseRows.Where(r => string.Equals(r.Type?.Trim(), "P", StringComparison.OrdinalIgnoreCase)).ToArray();
         var titles = baseRows.Count(r => string.Equals(r.Type?.Trim(), "T", StringComparison.OrdinalIgnoreCase));
-        var n = parts.Length;
-        TotalDescLabel.Text = $"{n} Part(s)  •  {titles} Title(s)";
+        TotalDescLabel.Text = $"{parts.Length} Part(s)  •  {titles} Title(s)";
         TotalDays.Text       = parts.Sum(r => r.Days ?? 0m).ToString("N2");
         TotalLabor.Text      = parts.Sum(r => r.Labor ?? 0m).ToString("N2");
         TotalMaterials.Text  = parts.Sum(r => r.Materials ?? 0m).ToString("N2");

@@ -58,13 +58,12 @@ public partial class MatrixWindow
         if (projectFilePath is null) { StatusText.Text = "Save As is not available — project path is unknown."; return; }
         if (!await SaveChangesAsync()) return;
 
-        var now = DateTimeOffset.Now;
         var dialog = new Microsoft.Win32.SaveFileDialog
         {
             Title = "Save As — BRIBEVIK Project", Filter = "BRIBEVIK project (*.zct)|*.zct",
             DefaultExt = ProjectFile.CurrentExtension, AddExtension = true,
             InitialDirectory = System.IO.Path.GetDirectoryName(projectFilePath) ?? ProjectFile.ProjectsDirectory,
-            FileName = ProjectFile.SuggestedCopyFileName(projectFilePath, now)
+            FileName = ProjectFile.SuggestedCopyFileName(projectFilePath, DateTimeOffset.Now)
         };
         if (dialog.ShowDialog(this) != true) return;
         try
