@@ -134,10 +134,10 @@ public partial class ParetoReportWindow : Window
 
     private void Preview_Click(object sender, RoutedEventArgs e)
     {
-        bool show = ReportViewer.ViewingMode != FlowDocumentReaderViewingMode.Page;
-        ReportViewer.ViewingMode = show ? FlowDocumentReaderViewingMode.Page : FlowDocumentReaderViewingMode.Scroll;
-        PreviewButton.Content = show ? "Return to report" : "Print Preview";
-        StatusText.Text = show ? "Page preview is active. Use the viewer controls to navigate and zoom." : "Report view is active.";
+        bool enteringPreview = ReportViewer.ViewingMode != FlowDocumentReaderViewingMode.Page;
+        ReportViewer.ViewingMode = enteringPreview ? FlowDocumentReaderViewingMode.Page : FlowDocumentReaderViewingMode.Scroll;
+        PreviewButton.Content = enteringPreview ? "Return to report" : "Print Preview";
+        StatusText.Text = enteringPreview ? "Page preview is active. Use the viewer controls to navigate and zoom." : "Report view is active.";
     }
 
     private void ExportPdf_Click(object sender, RoutedEventArgs e) => PrintReport(preferPdf: true);

@@ -340,10 +340,10 @@ public partial class SummaryReportWindow : Window
 
     private void Preview_Click(object sender, RoutedEventArgs e)
     {
-        var staging = ReportViewer.ViewingMode != FlowDocumentReaderViewingMode.Page;
-        ReportViewer.ViewingMode = staging ? FlowDocumentReaderViewingMode.Page : FlowDocumentReaderViewingMode.Scroll;
-        PreviewButton.Content = staging ? "Return to report" : "Print Preview";
-        StatusText.Text = staging
+        var enteringPreview = ReportViewer.ViewingMode != FlowDocumentReaderViewingMode.Page;
+        ReportViewer.ViewingMode = enteringPreview ? FlowDocumentReaderViewingMode.Page : FlowDocumentReaderViewingMode.Scroll;
+        PreviewButton.Content = enteringPreview ? "Return to report" : "Print Preview";
+        StatusText.Text = enteringPreview
             ? "Page preview is active. Use the viewer controls to navigate and zoom."
             : "Report view is active. Select Print Preview to see the paginated layout.";
     }

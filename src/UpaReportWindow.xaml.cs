@@ -496,10 +496,10 @@ public partial class UpaReportWindow : Window
 
     private void Preview_Click(object sender, RoutedEventArgs e)
     {
-        var preview = ReportViewer.ViewingMode != FlowDocumentReaderViewingMode.Page;
-        ReportViewer.ViewingMode = preview ? FlowDocumentReaderViewingMode.Page : FlowDocumentReaderViewingMode.Scroll;
-        PreviewButton.Content = preview ? "Return to report" : "Print Preview";
-        StatusText.Text = preview ? "Page preview is active. Use the viewer controls to navigate and zoom." : "Report view is active.";
+        var enteringPreview = ReportViewer.ViewingMode != FlowDocumentReaderViewingMode.Page;
+        ReportViewer.ViewingMode = enteringPreview ? FlowDocumentReaderViewingMode.Page : FlowDocumentReaderViewingMode.Scroll;
+        PreviewButton.Content = enteringPreview ? "Return to report" : "Print Preview";
+        StatusText.Text = enteringPreview ? "Page preview is active. Use the viewer controls to navigate and zoom." : "Report view is active.";
     }
 
     private void ExportPdf_Click(object sender, RoutedEventArgs e) => PrintReport(true);
