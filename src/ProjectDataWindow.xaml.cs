@@ -235,9 +235,10 @@ namespace BrariTor
                             return;
                         }
 
+                        // MatrixCalculator.Rate reads a factor of 1 or more as a percent, so 100% stays 100.
                         typeof(CalculationFactors)
                             .GetProperty(entry.FactorProperty)
-                            ?.SetValue(factors, percent / 100m);
+                            ?.SetValue(factors, percent < 100m ? percent / 100m : percent);
                     }
                     else
                     {
