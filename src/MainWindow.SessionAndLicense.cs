@@ -46,6 +46,7 @@ public partial class MainWindow : Window
 
         SetupOwnerButton.IsEnabled = false;
         OwnerSetupMessage.Text = "Creating the owner account…";
+        var created = false;
         try
         {
             var encryptedActa = await File.ReadAllBytesAsync(ActaFile);
@@ -78,6 +79,7 @@ public partial class MainWindow : Window
                 return;
             }
 
+            created = true;
             var encrypted = ProtectedData.Protect(
                 Encoding.UTF8.GetBytes(json),
                 null,
@@ -111,10 +113,12 @@ public partial class MainWindow : Window
                     ? value.GetString()
                     : null;
         }
-        catch
+        catch (Exception error)
         {
-            OwnerSetupMessage.Text = "The server could not be reached. Check the Internet connection and try again.";
-            SetupOwnerButton.IsEnabled = true;
+            OwnerSetupMessage.Text = created
+                ? "The owner account was created, but this PC could not finish the setup: " + error.Message + " Restart BrariTor and sign in as Owner."
+                : "The server could not be reached. Check the Internet connection and try again.";
+            SetupOwnerButton.IsEnabled = !created;
         }
     }
 
@@ -334,6 +338,7 @@ public partial class MainWindow : Window
         {
             return;
         }
+        var updating = renewalPending;
         try
         {
             var (actaId, signature) = await ReadActaIdentityAsync();
@@ -361,7 +366,7 @@ public partial class MainWindow : Window
         var started = licenseUntil.AddMonths(request.Months);
         MessageBox.Show(
             this,
-            (renewalPending ? "The current request was updated.\n\n" : "The request is already pending for processing.\n\n")
+            (updating ? "The current request was updated.\n\n" : "The request is already pending for processing.\n\n")
             + $"Requested months:   {request.Months}\n"
             + $"License period:   {licenseUntil.ToLocalTime():MMMM d} to about {started.ToLocalTime():MMMM d, yyyy}\n\n"
             + $"BRIBEVIK received the renewal request. After it confirms the payment, the license changes to LICENSED with the same validity dates.",
