@@ -415,6 +415,7 @@ public partial class MainWindow : Window
         }
 
         string oldEmail = authenticatedEmail;
+        var saved = false;
         try
         {
             using var request = new HttpRequestMessage(
@@ -439,10 +440,15 @@ public partial class MainWindow : Window
                 return;
             }
 
+            saved = true;
             using var document = JsonDocument.Parse(json);
             var profile = document.RootElement.GetProperty("profile");
             authenticatedEmail = profile.GetProperty("email").GetString() ?? oldEmail;
             authenticatedUserId = profile.GetProperty("id").GetInt32();
+            authenticatedFullName = ProfileNameBox.Text.Trim();
+            authenticatedPhone = ProfilePhoneBox.Text.Trim();
+            if (authenticatedRole == "owner") OwnerEmailBox.Text = authenticatedEmail;
+            CurrentUserSummaryText.Text = $"{authenticatedFullName}  ·  {authenticatedEmail}  ·  {(string.IsNullOrWhiteSpace(authenticatedPhone) ? "No phone" : authenticatedPhone)}  ·  {(authenticatedRole == "owner" ? "Owner" : "Estimator")}";
 
             // Keep the offline credential store aligned with the server. If
             // a password changed, the next offline sign-in uses the new
@@ -468,8 +474,9 @@ public partial class MainWindow : Window
         }
         catch
         {
-            SetError(ProfileMessage,
-                "The server could not be reached. No profile changes were made.");
+            SetError(ProfileMessage, saved
+                ? "The server saved the profile, but this computer could not be fully updated. Use an online sign-in next time."
+                : "The server could not be reached. No profile changes were made.");
         }
     }
 
@@ -498,6 +505,7 @@ public partial class MainWindow : Window
         var password = OwnerLoginPasswordBox.Password;
         if (password.Length == 0) { OwnerLoginMessage.Text = "Enter the owner password."; return; }
         OwnerLoginMessage.Text = "Signing in…";
+        var accepted = false;
         try
         {
             var response = await Http.PostAsJsonAsync("https://costing-service.example/desktop/api/login.php",
@@ -511,6 +519,7 @@ public partial class MainWindow : Window
                     : "The password is not valid or this PC is not active.");
                 return;
             }
+            accepted = true;
             var encrypted = ProtectedData.Protect(Encoding.UTF8.GetBytes(json),
                 null, DataProtectionScope.CurrentUser);
             await File.WriteAllBytesAsync(SessionFile, encrypted);
@@ -521,8 +530,9 @@ public partial class MainWindow : Window
             await ApplyAuthenticatedUserAsync(user);
             await RestoreOwnerSessionAsync();
         }
-        catch
+        catch (Exception error)
         {
+            if (accepted) { SetError(OwnerLoginMessage, "BRIBEVIK accepted the password, but the sign-in could not be completed on this PC: " + error.Message); return; }
             // No session file is created for an unvalidated local password.
             var localOwner = await LocalCredentialStore.VerifyAsync(
                 OwnerEmailBox.Text.Trim(), password);
@@ -560,6 +570,7 @@ public partial class MainWindow : Window
         }
 
         OperatorLoginMessage.Text = "Signing in…";
+        var accepted = false;
         try
         {
             using var response = await Http.PostAsJsonAsync(
@@ -574,6 +585,7 @@ public partial class MainWindow : Window
                     : "The credentials are not valid, the operator is disabled, or this PC is not active.");
                 return;
             }
+            accepted = true;
             string payload = await response.Content.ReadAsStringAsync();
             using var result = JsonDocument.Parse(payload);
             var role = result.RootElement.GetProperty("role").GetString();
@@ -590,8 +602,9 @@ public partial class MainWindow : Window
             await ApplyAuthenticatedUserAsync(ReadLoginUser(payload, new LoginUser(0, email, "", "", "operator")));
             MessageText.Text = "Operator " + email + " signed in successfully. Local projects are available on this active PC.";
         }
-        catch
+        catch (Exception error)
         {
+            if (accepted) { SetError(OperatorLoginMessage, "BRIBEVIK accepted the password, but the sign-in could not be completed on this PC: " + error.Message); return; }
             // Connectivity is not a BRIBEVIK session. Only a local password that
             // was verified during a previous activation may proceed offline.
             var localOperator = await LocalCredentialStore.VerifyAsync(email, password);

@@ -27,6 +27,7 @@ public partial class MainWindow
         var password = UnifiedPasswordBox.Password;
         UnifiedLoginMessage.Text = "Signing in…";
 
+        var accepted = false;
         try
         {
             using var response = await Http.PostAsJsonAsync("https://costing.example/desktop/api/login.php", new
@@ -49,6 +50,7 @@ public partial class MainWindow
                 return;
             }
 
+            accepted = true;
             var authenticatedUser = ReadLoginUser(text, selected);
 
             Directory.CreateDirectory(DataDirectory);
@@ -61,10 +63,10 @@ public partial class MainWindow
             await LocalCredentialStore.SaveAsync(authenticatedUser.Email, authenticatedUser.Role, password);
             await ApplyAuthenticatedUserAsync(authenticatedUser);
         }
-        catch
+        catch (Exception error)
         {
-            // Server unreachable or the online sign-in failed: verify against the
-            // offline credential store.
+            if (accepted) { SetError(UnifiedLoginMessage, "BRIBEVIK accepted the password, but the sign-in could not be completed on this PC: " + error.Message); return; }
+            // Server unreachable: verify against the offline credential store.
             var offlineMatch = await LocalCredentialStore.VerifyAsync(selected.Email, password);
             if (offlineMatch is null)
             {
