@@ -95,6 +95,7 @@ public partial class PasswordRecoveryWindow : Window
         if (newPassword.Length < 5) { ChangeError("Use at least 5 characters."); return; }
         if (newPassword != ConfirmBox.Password) { ChangeError("The passwords do not match."); return; }
 
+        var changed = false;
         try
         {
             using var response = await Http.PostAsJsonAsync(
@@ -110,6 +111,7 @@ public partial class PasswordRecoveryWindow : Window
                 return;
             }
 
+            changed = true;
             using var document = JsonDocument.Parse(raw);
             string role = document.RootElement.TryGetProperty("role", out var roleElement) ? roleElement.GetString() ?? "operator" : "operator";
             string savedEmail = document.RootElement.TryGetProperty("email", out var emailElement) ? emailElement.GetString() ?? email : email;
@@ -126,7 +128,10 @@ public partial class PasswordRecoveryWindow : Window
         }
         catch
         {
-            ChangeError("The BRIBEVIK server could not be reached.");
+            if (changed) { Completed = true; SavePasswordButton.IsEnabled = false; }
+            ChangeError(changed
+                ? "BRIBEVIK changed the password, but it could not be saved on this computer. Sign in online with the new password."
+                : "The BRIBEVIK server could not be reached.");
         }
     }
 
