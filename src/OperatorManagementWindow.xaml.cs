@@ -101,8 +101,8 @@ public partial class OperatorManagementWindow : Window
             using var response = await Http.SendAsync(request);
             if (!response.IsSuccessStatusCode) { Error("The operator status could not be changed."); return; }
             await LocalCredentialStore.SetActiveAsync(selected.Email, status == "active");
-            Success(status == "active" ? "Operator reactivated successfully." : "Operator suspended successfully. Existing sessions were closed.");
             await LoadOperatorsAsync();
+            Success(status == "active" ? "Operator reactivated successfully." : "Operator suspended successfully. Existing sessions were closed.");
         }
         catch { Error("The BRIBEVIK server could not be reached. No changes were made."); }
     }
