@@ -246,8 +246,15 @@ public partial class MatrixWindow : Window
         matrixCellClipboardBaseRowId = null;
         copiedResourceIds.Clear();
         copiedResourceIds.AddRange(rows.Select(resource => resource.ResourceId));
-        Clipboard.SetText(ResourceClipboard.WriteCells(rows.Select(resource => new[] { resource.Description ?? "" })));
-        StatusText.Text = $"Copied {rows.Length} resource description(s). Select the target Base item and paste in Matrix.";
+        try
+        {
+            Clipboard.SetText(ResourceClipboard.WriteCells(rows.Select(resource => new[] { resource.Description ?? "" })));
+            StatusText.Text = $"Copied {rows.Length} resource description(s). Select the target Base item and paste in Matrix.";
+        }
+        catch (Exception ex)
+        {
+            StatusText.Text = "Resource descriptions could not be copied. " + ex.Message;
+        }
     }
 
     private static Dictionary<string, string> BuildResourceHeaderAliases()

@@ -129,8 +129,8 @@ public partial class MatrixWindow
             choices.Add(choice);
             menu.Items.Add(choice);
         }
-        menu.IsOpen = true;
         menu.Opened += (_, _) => { searchBox.Focus(); searchBox.SelectAll(); };
+        menu.IsOpen = true;
         e.Handled = true;
 
         void UpdateGrid(object? sender, RoutedEventArgs routed)

@@ -148,7 +148,7 @@ public partial class MatrixWindow : Window
 
             // A pasted resource that does not survive the current filters and sort would
             // appear to do nothing; say so instead of leaving the grid looking unchanged.
-            int hidden = resources.Count(row => !resourceView.Contains(row));
+            int hidden = resources.Skip(resources.Count - added).Concat(updatedResources).Distinct().Count(row => !resourceView.Contains(row));
             int nonHourlyRents = resources.Count(row => MatrixCalculator.IsNonHourlyRent(row.ResourceType, row.Unit));
             string message = $"{added:N0} new resource(s) added and {updatedResources.Count:N0} existing resource(s) updated" +
                 (updatedResources.Count > 0 ? " (Matrix recalculated)." : ".");

@@ -255,7 +255,8 @@ public partial class MatrixWindow
         if (property is null || restoringUndo || !matrixRows.Contains(row) || !CommitUpaEdits()) return;
         var matrixProperty = typeof(MatrixRow).GetProperty(property);
         if (matrixProperty is null) return;
-        if (matrixProperty.GetValue(row) is decimal number && number < 0)
+        var negative = matrixProperty.GetValue(row) is decimal number && number < 0;
+        if (negative)
         {
             matrixProperty.SetValue(row, null);
             StatusText.Text = "Matrix quantities, hours, days and costs must be zero or positive.";
@@ -303,7 +304,7 @@ public partial class MatrixWindow
         UpdateMatrixSummary();
         if (MatrixCalculator.IsNonHourlyRent(row.ResourceType, row.Unit))
             StatusText.Text = "Set Cost to the hourly rate, then set Unit to HR to calculate this rental.";
-        else if (StatusText.Text.Length == 0 || !StatusText.Text.Contains("must be zero", StringComparison.Ordinal))
+        else if (!negative)
             StatusText.Text = "Matrix recalculated for the affected Base item. Save Matrix to keep the changes.";
     }
 

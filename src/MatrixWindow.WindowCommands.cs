@@ -256,6 +256,7 @@ public partial class MatrixWindow
         if (selected.Length == 0 && MatrixGrid.CurrentCell.Item is MatrixRow) selected = [MatrixGrid.CurrentCell];
         if (selected.Length == 0) return;
 
+        var beforeCount = undoHistory.Count;
         PushUndoSnapshot();
         int changedCells = 0, ignoredCells = 0;
         foreach (var cell in selected)
@@ -267,6 +268,7 @@ public partial class MatrixWindow
         }
         if (changedCells == 0)
         {
+            if (undoHistory.Count > beforeCount) undoHistory.RemoveAt(undoHistory.Count - 1);
             StatusText.Text = "No editable Matrix values were selected. Resource descriptions, units and types stay linked to Resources.";
             return;
         }
