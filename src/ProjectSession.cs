@@ -41,7 +41,8 @@ namespace BrariTor {
         public static async Task<ProjectAccess?> GetAsync(string projectId, string email) {
             var cacheKey = projectId + "|" + email;
             var cached = ReadCache().GetValueOrDefault(cacheKey);
-            var checkedAt = CheckedAt.TryGetValue(cacheKey, out var stamp) ? stamp : DateTimeOffset.MinValue;
+            DateTimeOffset checkedAt;
+            lock (CheckedAt) checkedAt = CheckedAt.TryGetValue(cacheKey, out var stamp) ? stamp : DateTimeOffset.MinValue;
             if (cached != null && checkedAt > DateTimeOffset.Now - FreshFor) return cached.ToAccess(true);
             if (DateTimeOffset.Now - offlineSince < OfflineRetry) return cached?.ToAccess(true);
 
