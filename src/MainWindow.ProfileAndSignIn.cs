@@ -532,7 +532,7 @@ public partial class MainWindow : Window
         }
         catch (Exception error)
         {
-            if (accepted) { SetError(OwnerLoginMessage, "BRIBEVIK accepted the password, but the sign-in could not be completed on this PC: " + error.Message); return; }
+            if (accepted) { SetError(OwnerLoginMessage, SignInNotCompletedMessage + error.Message); return; }
             // No session file is created for an unvalidated local password.
             var localOwner = await LocalCredentialStore.VerifyAsync(
                 OwnerEmailBox.Text.Trim(), password);
@@ -604,7 +604,7 @@ public partial class MainWindow : Window
         }
         catch (Exception error)
         {
-            if (accepted) { SetError(OperatorLoginMessage, "BRIBEVIK accepted the password, but the sign-in could not be completed on this PC: " + error.Message); return; }
+            if (accepted) { SetError(OperatorLoginMessage, SignInNotCompletedMessage + error.Message); return; }
             // Connectivity is not a BRIBEVIK session. Only a local password that
             // was verified during a previous activation may proceed offline.
             var localOperator = await LocalCredentialStore.VerifyAsync(email, password);

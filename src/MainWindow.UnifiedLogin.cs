@@ -65,7 +65,7 @@ public partial class MainWindow
         }
         catch (Exception error)
         {
-            if (accepted) { SetError(UnifiedLoginMessage, "BRIBEVIK accepted the password, but the sign-in could not be completed on this PC: " + error.Message); return; }
+            if (accepted) { SetError(UnifiedLoginMessage, SignInNotCompletedMessage + error.Message); return; }
             // Server unreachable: verify against the offline credential store.
             var offlineMatch = await LocalCredentialStore.VerifyAsync(selected.Email, password);
             if (offlineMatch is null)
@@ -79,6 +79,9 @@ public partial class MainWindow
             MessageText.Text = $"{selected.Display} signed in offline. Server changes are unavailable.";
         }
     }
+
+    // Said when the server accepted a sign-in and a later step on this PC failed.
+    private const string SignInNotCompletedMessage = "BRIBEVIK accepted the password, but the sign-in could not be completed on this PC: ";
 
     // The signed-in user from a login answer; what the answer leaves out is kept from the selected user.
     private static LoginUser ReadLoginUser(string text, LoginUser selected)
